@@ -1,0 +1,25 @@
+using System;
+using System.Globalization;
+using System.Windows;
+using System.Windows.Data;
+
+namespace RalraNex
+{
+    public class BoolToVisibilityConverter : IMultiValueConverter
+    {
+        public object Convert(object[] values, Type targetType, object parameter, CultureInfo culture)
+        {
+            var lblConnected = !(bool) values[0];
+            var lblConnecting = (bool) values[1];
+
+            // Visible only when the first value is true and the second false; any other pair
+            // collapses. Both values must be bools or the casts throw.
+            return lblConnected || lblConnecting ? Visibility.Collapsed : Visibility.Visible;
+        }
+
+        public object[] ConvertBack(object value, Type[] targetTypes, object parameter, CultureInfo culture)
+        {
+            throw new NotSupportedException();
+        }
+    }
+}

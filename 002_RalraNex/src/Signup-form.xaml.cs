@@ -1,0 +1,101 @@
+using System;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Navigation;
+using System.Configuration;
+using Newtonsoft.Json.Linq;
+using WpfAnimatedGif;
+
+namespace RalraNex
+{
+    /// <summary>
+    /// Interaction logic for Signup_form.xaml
+    /// </summary>
+    public partial class Signup_form : Window
+    {
+        MainWindow mainssplashwindow;
+        APICommon common = new APICommon();
+        bool flag;
+
+        public Signup_form()
+        {
+            InitializeComponent();
+
+        }
+
+        /// <summary>
+        /// Must be set before the window closes, because Window_Closing calls Show on it.
+        /// </summary>
+        public void getSplashWindow(MainWindow splash)
+        {
+            mainssplashwindow = splash;
+        }
+
+        private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
+        {
+            if (flag == false)
+            {
+                mainssplashwindow.Show();
+            }
+        }
+
+        private void signupbrowser_LoadCompleted(object sender, NavigationEventArgs e)
+        {
+            signupbrowser.Visibility = Visibility.Visible;
+            ProgBar.Visibility = Visibility.Hidden;
+
+        }
+        /// <summary>
+        /// Same interception as sign-in: the localhost SSO redirect is cancelled, its code is
+        /// exchanged for a token, and the window is closed.
+        /// </summary>
+        private void signupbrowser_Navigating(object sender, NavigatingCancelEventArgs e)
+        {
+
+            RemoveJSErrors.SuppressscriptErrors((WebBrowser)sender, true);
+            signupbrowser.Visibility = Visibility.Hidden;
+            ProgBar.Visibility = Visibility.Visible;
+            if (e.Uri.OriginalString.Contains("http://localhost/sso?"))
+            {
+                string oauthToken = "code=";
+                string accessToken = "&scope=";
+                int x = e.Uri.AbsoluteUri.IndexOf(oauthToken);
+                int y = e.Uri.AbsoluteUri.IndexOf(accessToken);
+                string code = e.Uri.AbsoluteUri.Substring(x + oauthToken.Length, y - x - oauthToken.Length);
+                string response = common.GetTokenJSON(ConfigurationManager.AppSettings["exchangeEndPoint"].ToString(), code);
+
+                // Both events are sent whether or not the exchange returned a token.
+                MixpanelNotification.SendNotification("Successful Sign Up");
+                MixpanelNotification.SendNotification("Successful Sign In");
+
+                if (!String.IsNullOrEmpty(response))
+                {
+                    // Set only on a successful exchange; otherwise Window_Closing shows the splash
+                    // again. On success, closing the message window opens the VPN window.
+                    flag = true;
+                    SubscriptionMessage message = new SubscriptionMessage();
+                    message.WindowState = System.Windows.WindowState.Normal;
+                    message.WindowStartupLocation = System.Windows.WindowStartupLocation.CenterScreen;
+                    message.getMainWindow(mainssplashwindow);
+                    message.setMessage("You're almost there!");
+                    message.Show();
+                }
+                e.Cancel = true;
+                Close();
+            }
+            else
+                if (e.Uri.OriginalString.Contains("?deny=1"))
+            {
+                e.Cancel = true;
+                Close();
+            }
+        }
+
+        private void Window_Loaded(object sender, RoutedEventArgs e)
+        {
+            signupbrowser.Navigate(ConfigurationManager.AppSettings["createAccountPage"].ToString());            
+            MixpanelNotification.SendNotification("Sign Up");
+        }
+    }
+}

@@ -1,0 +1,22 @@
+using System;
+using VpnCommonFramework.Common;
+
+namespace VpnCommonFramework.Api
+{
+    public class ApiInvalidResponseException : ApiException
+    {
+        public ApiInvalidResponseException(string message, string response = null, System.Collections.Generic.List<ApiHeader> headers = null)
+            : base(message, response)
+        {
+            ResponseBody = response;
+            Headers = headers;
+        }
+
+        public ApiInvalidResponseException(string message, Exception inner, string response = null, System.Collections.Generic.List<ApiHeader> headers = null)
+            : base(message, inner, response)
+        {
+            ResponseBody = response;
+            Headers = headers;
+        }
+    }
+}

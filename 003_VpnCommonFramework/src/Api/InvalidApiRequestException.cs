@@ -1,0 +1,12 @@
+using System;
+
+namespace VpnCommonFramework.Api
+{
+    public class InvalidApiRequestException : Exception
+    {
+        public InvalidApiRequestException()
+        {
+
+        }
+    }
+}

@@ -1,0 +1,28 @@
+class ThisAssembly {
+	public class Git {
+        public const bool IsDirty = true;
+        public const string IsDirtyString = "true";
+
+		public const string Branch = "tags/v3.4.16^0";
+		public const string Commit = "aceb6eb";
+		public const string Sha = "aceb6eb340b67d3afafca9469f7a1c1a0a0f0b5e";
+		public const string Commits = "0";
+		public const string Tag = "v3.4.16";
+		public const string BaseTag = "v3.4.16";
+
+		public class BaseVersion {
+			public const string Major = "3";
+			public const string Minor = "4";
+			public const string Patch = "16";
+		}
+
+		public class SemVer {
+			public const string Major = "3";
+			public const string Minor = "4";
+			public const string Patch = "16";
+			public const string Label = "";
+			public const string DashLabel = "";
+			public const string Source = "Tag";
+		}
+    }
+}
