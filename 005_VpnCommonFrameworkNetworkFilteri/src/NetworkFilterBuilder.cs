@@ -110,6 +110,11 @@ namespace VpnCommonFramework.Network.Filtering
                 {
                     throw new ArgumentException("No filter policy or IP address family.");
                 }
+
+                if (!_filterPolicy.HasValue)
+                {
+                    throw new ArgumentException("No filter policy or IP address family.");
+                }
             }
 
             if (_ipAddressConditions?.Count == 0 &&

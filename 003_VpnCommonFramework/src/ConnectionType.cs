@@ -1,0 +1,9 @@
+namespace VpnCommonFramework
+{
+    public enum ConnectionType
+    {
+        OpenVpn,
+        OpenVpnTcpScramble,
+        Ikev2
+    }
+}

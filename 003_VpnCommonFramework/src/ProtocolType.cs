@@ -1,0 +1,12 @@
+using System.ComponentModel;
+
+namespace VpnCommonFramework
+{
+    public enum ProtocolType
+    {
+        [Description("udp")]
+        Udp,
+        [Description("tcp")]
+        Tcp
+    }
+}

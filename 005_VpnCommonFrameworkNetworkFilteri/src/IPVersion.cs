@@ -1,0 +1,8 @@
+namespace VpnCommonFramework.Network.Filtering
+{
+    public enum IPVersion
+    {
+        IPv4,
+        IPv6
+    }
+}
