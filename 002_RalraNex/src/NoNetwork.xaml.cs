@@ -1,5 +1,4 @@
 using Hardcodet.Wpf.TaskbarNotification;
-using RalraNex.Properties;
 using System;
 using System.Configuration;
 using System.Linq;

@@ -15,10 +15,8 @@ using System.IO;
 using DynamicData;
 using DynamicData.Binding;
 using System.Linq;
-using DynamicData.Kernel;
 using System.Windows.Controls;
 using Hardcodet.Wpf.TaskbarNotification;
-using Hardcodet.Wpf.TaskbarNotification.Interop;
 using Newtonsoft.Json;
 using System.Configuration;
 
@@ -840,7 +838,7 @@ using System.Configuration;
                 });
             }
         /// <summary>
-        /// Only a Success status updates the address. Every other status keeps the last shown
+        /// Only an Updated status updates the address. Every other status keeps the last shown
         /// value.
         /// </summary>
         public void IPChange()
@@ -852,7 +850,7 @@ using System.Configuration;
                 {
                     case PositionInfoStatus.NotAuthenticated:
                         break;
-                    case PositionInfoStatus.Success:
+                    case PositionInfoStatus.Updated:
                         this.IPAddress = info.IPAddress.ToString();
                         break;
                 }

@@ -1,0 +1,9 @@
+namespace VpnSDK.Public.Enums
+{
+    public enum AuthenticationStatus
+    {
+        NotAuthenticated,
+        Authenticating,
+        Authenticated
+    }
+}

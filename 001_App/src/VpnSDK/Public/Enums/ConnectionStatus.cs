@@ -1,0 +1,11 @@
+namespace VpnSDK.Public.Enums
+{
+    public enum ConnectionStatus
+    {
+        Disconnected,
+        Connecting,
+        Connected,
+        Disconnecting,
+        Failed
+    }
+}

@@ -1,0 +1,8 @@
+namespace VpnSDK.Public.Enums
+{
+    public enum NetworkConnectionType
+    {
+        OpenVpn,
+        Ikev2
+    }
+}

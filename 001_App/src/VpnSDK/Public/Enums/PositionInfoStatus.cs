@@ -1,0 +1,9 @@
+namespace VpnSDK.Public.Enums
+{
+    public enum PositionInfoStatus
+    {
+        NotAuthenticated,
+        Updating,
+        Updated
+    }
+}

@@ -1,0 +1,9 @@
+namespace VpnSDK.Public.Enums
+{
+    public enum RefreshLocationListStatus
+    {
+        Refreshing,
+        Refreshed,
+        Error
+    }
+}

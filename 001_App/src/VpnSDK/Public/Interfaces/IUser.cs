@@ -1,0 +1,7 @@
+namespace VpnSDK.Public.Interfaces
+{
+    public interface IUser
+    {
+        string Username { get; }
+    }
+}

@@ -1,0 +1,281 @@
+using DotRas;
+using NLog;
+using NLog.Config;
+using System;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.NetworkInformation;
+using System.Reactive.Disposables;
+using System.Reactive.Linq;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Threading.Tasks;
+using VpnCommonFramework;
+using VpnCommonFramework.Network;
+using VpnCommonFramework.Vpn;
+using VpnCommonFramework.Vpn.OpenVpn;
+using VpnCommonFramework.Vpn.OpenVpn.Configuration;
+using VpnCommonFramework.Vpn.OpenVpn.Utilities;
+using VpnSDK.Public.Enums;
+using VpnSDK.Public.Interfaces;
+using VpnSDK.Whitelabel.Entity;
+
+namespace VpnSDK.Whitelabel.BusinessLogic
+{
+    /// <summary>
+    /// Opens VPN connections: OpenVPN through its executable, IKEv2 through the RAS dialler; installs and finds the TAP adapter.
+    /// </summary>
+    internal class VpnConnectionManager
+    {
+        private const string TapDeviceDescription = "TAP-Windows Adapter V9";
+        private const string TapDeviceName = "tap0901";
+        private const string TapInstallerFileName = "tapinstall.exe";
+        private const string TapDriverInfFileName = "OemVista.inf";
+        private const string RasEntryName = "VpnSDK IKEv2";
+        private const string RasDeviceName = "WAN Miniport (IKEv2)";
+        private const string InitializationCompleted = "Initialization Sequence Completed";
+
+        // OpenVPN announces a signal as e.g. "SIGTERM[soft,auth-failure] received, process exiting".
+        private static readonly Regex SignalLine = new Regex(@"SIG\w+\[(soft|hard),([\w-]*)\] received");
+
+        private readonly Logger _logger;
+        private readonly string _openVpnPath;
+        private readonly string _tapDriverPath;
+
+        private VpnConnectionManager(LoggingConfiguration loggingConfiguration, string openVpnPath, string tapDriverPath)
+        {
+            _logger = (loggingConfiguration?.LogFactory ?? LogManager.LogFactory).GetLogger(nameof(VpnConnectionManager));
+            _openVpnPath = openVpnPath;
+            _tapDriverPath = tapDriverPath;
+        }
+
+        public static VpnConnectionManager Create(LoggingConfiguration loggingConfiguration, string openVpnPath, string tapDriverPath)
+            => new VpnConnectionManager(loggingConfiguration, openVpnPath, tapDriverPath);
+
+        /// <summary>
+        /// Connects to the server; the subscription's disposal ends the connection, the cancellation aborts it while connecting.
+        /// </summary>
+        public IObservable<ConnectionStatus> Connect(Server server, CancellationTokenSource cancellation, IUser user)
+        {
+            VpnUser vpnUser = (user as WhitelabelUser)?.VpnUser;
+
+            return server.ConnectionType == ConnectionType.Ikev2
+                ? ConnectIkev2(server, cancellation.Token, vpnUser)
+                : ConnectOpenVpn(server, cancellation.Token, vpnUser);
+        }
+
+        private IObservable<ConnectionStatus> ConnectOpenVpn(Server server, CancellationToken cancellation, VpnUser vpnUser)
+            => Observable.Create<ConnectionStatus>(observer =>
+            {
+                if (!File.Exists(_openVpnPath))
+                {
+                    observer.OnError(new OpenVpnNotFoundException("OpenVPN not found: " + _openVpnPath));
+                    return Disposable.Empty;
+                }
+
+                observer.OnNext(ConnectionStatus.Connecting);
+
+                string directory = Path.GetDirectoryName(_openVpnPath);
+                OpenVpnConfiguration configuration;
+                try
+                {
+                    configuration = new OpenVpnConfigurationBuilder()
+                        .SetOpenVpnDirectory(directory)
+                        .SetOpenVpnFileName(Path.GetFileName(_openVpnPath))
+                        .SetConfigurationDirectory(directory)
+                        .SetServer(server)
+                        .SetCredentials(vpnUser)
+                        .SetScrambleMode(server.ConnectionType == ConnectionType.OpenVpnTcpScramble ? OpenVpnScrambleMode.Obfuscate : OpenVpnScrambleMode.None)
+                        .GetResult();
+                }
+                catch (Exception x)
+                {
+                    observer.OnError(x);
+                    return Disposable.Empty;
+                }
+
+                var process = new Process
+                {
+                    StartInfo = new ProcessStartInfo(_openVpnPath, $"--config \"{Path.Combine(configuration.ConfigurationDirectory, configuration.ConfigurationFileName)}\"")
+                    {
+                        UseShellExecute = false,
+                        CreateNoWindow = true,
+                        RedirectStandardOutput = true,
+                        WorkingDirectory = directory
+                    }
+                };
+
+                try
+                {
+                    process.Start();
+                }
+                catch (Win32Exception x)
+                {
+                    observer.OnError(new OpenVpnCantExecuteException("OpenVPN could not be started.", x));
+                    return Disposable.Empty;
+                }
+
+                var gate = new object();
+                bool connected = false, ended = false;
+
+                void End()
+                {
+                    lock (gate)
+                    {
+                        if (ended) return;
+                        ended = true;
+                    }
+
+                    try
+                    {
+                        process.Kill();
+                    }
+                    catch (InvalidOperationException)
+                    {
+                        // Already exited.
+                    }
+                }
+
+                CancellationTokenRegistration registration = cancellation.Register(() =>
+                {
+                    lock (gate)
+                    {
+                        if (connected || ended) return;
+                        End();
+                        observer.OnNext(ConnectionStatus.Disconnected);
+                        observer.OnCompleted();
+                    }
+                });
+
+                Task.Run(() =>
+                {
+                    string line;
+                    while ((line = process.StandardOutput.ReadLine()) != null)
+                    {
+                        _logger.Info(line);
+
+                        Match signal = SignalLine.Match(line);
+                        lock (gate)
+                        {
+                            if (ended) return;
+                            if (line.Contains(InitializationCompleted))
+                            {
+                                connected = true;
+                                observer.OnNext(ConnectionStatus.Connected);
+                            }
+                            else if (signal.Success)
+                            {
+                                observer.OnError(SignalException(signal.Groups[2].Value));
+                                return;
+                            }
+                        }
+                    }
+
+                    process.WaitForExit();
+                    lock (gate)
+                    {
+                        if (!ended) observer.OnError(new OpenVpnDiedException("OpenVPN exited with code " + process.ExitCode));
+                    }
+                }).ContinueWith(t => process.Dispose());
+
+                return Disposable.Create(() =>
+                {
+                    registration.Dispose();
+                    End();
+                });
+            });
+
+        private static Exception SignalException(string reason)
+        {
+            switch (reason)
+            {
+                case OpenVpnSignal.AUTH_FAIULRE:
+                    return new VpnAuthenticationException("The VPN server refused the credentials.");
+                case OpenVpnSignal.CONNECTION_TIMEOUT:
+                    return new VpnTimeoutException("The VPN server stopped answering.");
+                default:
+                    return new OpenVpnSignalException("OpenVPN ended on signal " + reason);
+            }
+        }
+
+        private IObservable<ConnectionStatus> ConnectIkev2(Server server, CancellationToken cancellation, VpnUser vpnUser)
+            => Observable.Create<ConnectionStatus>(async (observer, token) =>
+            {
+                observer.OnNext(ConnectionStatus.Connecting);
+
+                string phoneBookPath = RasPhoneBook.GetPhoneBookPath(RasPhoneBookType.User);
+                using (var phoneBook = new RasPhoneBook())
+                {
+                    phoneBook.Open(phoneBookPath);
+                    phoneBook.Entries.Remove(RasEntryName);
+                    phoneBook.Entries.Add(RasEntry.CreateVpnEntry(RasEntryName, server.IPAddress.ToString(), RasVpnStrategy.IkeV2Only, RasDevice.Create(RasDeviceName, RasDeviceType.Vpn)));
+                }
+
+                RasHandle handle;
+                using (var dialer = new RasDialer { EntryName = RasEntryName, PhoneBookPath = phoneBookPath, Credentials = new NetworkCredential(vpnUser?.Username, vpnUser?.Password) })
+                {
+                    handle = await Task.Run(() => dialer.Dial());
+                }
+
+                if (cancellation.IsCancellationRequested)
+                {
+                    HangUp(handle);
+                    observer.OnNext(ConnectionStatus.Disconnected);
+                    observer.OnCompleted();
+                    return;
+                }
+
+                observer.OnNext(ConnectionStatus.Connected);
+
+                try
+                {
+                    await Task.Delay(Timeout.Infinite, token);
+                }
+                catch (OperationCanceledException)
+                {
+                    HangUp(handle);
+                }
+            });
+
+        private static void HangUp(RasHandle handle)
+            => RasConnection.GetActiveConnections().FirstOrDefault(c => c.Handle == handle)?.HangUp();
+
+        public bool IsTapDriverInstalled()
+            => Task.Run(NetworkInterfacesHelper.GetAllNetworkInterfaces).Result?.Any(IsTapAdapter) == true;
+
+        internal static bool IsTapAdapter(NetworkInterface adapter)
+            => adapter.Description.StartsWith(TapDeviceDescription) || adapter.Name == TapDeviceName;
+
+        /// <summary>
+        /// Runs the TAP driver installer; reports whether the adapter is there afterwards.
+        /// </summary>
+        public IObservable<bool> InstallTapDriver()
+            => Observable.Start(() =>
+            {
+                var startInfo = new ProcessStartInfo(Path.Combine(_tapDriverPath, TapInstallerFileName), $"install \"{Path.Combine(_tapDriverPath, TapDriverInfFileName)}\" {TapDeviceName}")
+                {
+                    UseShellExecute = false,
+                    CreateNoWindow = true,
+                    WorkingDirectory = _tapDriverPath
+                };
+
+                try
+                {
+                    using (Process installer = Process.Start(startInfo))
+                    {
+                        installer.WaitForExit();
+                        _logger.Info("TAP driver installer exited with code " + installer.ExitCode);
+                        return installer.ExitCode == 0 && IsTapDriverInstalled();
+                    }
+                }
+                catch (Win32Exception x)
+                {
+                    _logger.Error(x, "TAP driver installer could not be started.");
+                    return false;
+                }
+            });
+    }
+}
