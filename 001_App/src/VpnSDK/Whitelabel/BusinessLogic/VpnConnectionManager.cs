@@ -62,10 +62,14 @@ namespace VpnSDK.Whitelabel.BusinessLogic
         {
             VpnUser vpnUser = (user as WhitelabelUser)?.VpnUser;
 
-            return server.ConnectionType == ConnectionType.Ikev2
+            return OnCallersContext(server.ConnectionType == ConnectionType.Ikev2
                 ? ConnectIkev2(server, cancellation.Token, vpnUser)
-                : ConnectOpenVpn(server, cancellation.Token, vpnUser);
+                : ConnectOpenVpn(server, cancellation.Token, vpnUser));
         }
+
+        // The app's handlers touch its windows: results come back on the caller's context (its UI thread) where it has one.
+        private static IObservable<T> OnCallersContext<T>(IObservable<T> source)
+            => SynchronizationContext.Current is SynchronizationContext context ? source.ObserveOn(context) : source;
 
         private IObservable<ConnectionStatus> ConnectOpenVpn(Server server, CancellationToken cancellation, VpnUser vpnUser)
             => Observable.Create<ConnectionStatus>(observer =>
@@ -253,7 +257,7 @@ namespace VpnSDK.Whitelabel.BusinessLogic
         /// Runs the TAP driver installer; reports whether the adapter is there afterwards.
         /// </summary>
         public IObservable<bool> InstallTapDriver()
-            => Observable.Start(() =>
+            => OnCallersContext(Observable.Start(() =>
             {
                 var startInfo = new ProcessStartInfo(Path.Combine(_tapDriverPath, TapInstallerFileName), $"install \"{Path.Combine(_tapDriverPath, TapDriverInfFileName)}\" {TapDeviceName}")
                 {
@@ -276,6 +280,6 @@ namespace VpnSDK.Whitelabel.BusinessLogic
                     _logger.Error(x, "TAP driver installer could not be started.");
                     return false;
                 }
-            });
+            }));
     }
 }
