@@ -1,9 +1,14 @@
-// Stand-in for DotRas (the Windows RAS dialler): phone book entries and active connections are kept in this process; a dial resolves the entry's server address and needs non-empty credentials.
+// Stand-in for DotRas (the Windows RAS dialler): phone book entries and active connections are kept in this process; a dial resolves the entry's server address,
+// and plays the IKEv2 server's side from the VPN API stand-in's data.json (file in env var VPNAPI_DATA, else data.json beside the program): the credentials must be
+// one of its users' vpnUsername/vpnPassword, a user whose subscription has not expired.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Net;
+using Newtonsoft.Json.Linq;
 
 namespace DotRas
 {
@@ -123,7 +128,9 @@ namespace DotRas
                 throw new RasDialException(ERROR_SERVER_NAME_NOT_RESOLVED, "The name of the remote access server did not resolve.");
             }
 
-            if (string.IsNullOrEmpty(Credentials?.UserName) || string.IsNullOrEmpty(Credentials.Password))
+            string dataPath = Environment.GetEnvironmentVariable("VPNAPI_DATA") ?? Path.Combine(AppContext.BaseDirectory, "data.json");
+            if (!JObject.Parse(File.ReadAllText(dataPath))["users"].Any(u => (string)u["vpnUsername"] == Credentials?.UserName && (string)u["vpnPassword"] == Credentials?.Password
+                && DateTime.Parse((string)u["subscriptionExpires"], CultureInfo.InvariantCulture) >= DateTime.UtcNow.Date))
                 throw new RasDialException(ERROR_AUTHENTICATION_FAILURE, "The remote access server refused the user name or password.");
 
             var connection = new RasConnection { Handle = new RasHandle() };

@@ -1,8 +1,10 @@
 // Stand-in for openvpn.exe: reads the config the SDK wrote (--config <file>), plays the server's side from the VPN API
 // stand-in's data.json (file in env var VPNAPI_DATA, else data.json next to this executable): the `remote` line (and the
-// scramble key) must name one of its OpenVPN servers, the auth-user-pass file one of its users' vpnUsername/vpnPassword.
+// scramble key) must name one of its OpenVPN servers, the auth-user-pass file one of its users' vpnUsername/vpnPassword,
+// a user whose subscription has not expired.
 // Prints OpenVPN's lines and then runs until it is ended.
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.Json.Nodes;
@@ -51,7 +53,8 @@ namespace OpenVpnStandIn
             Console.WriteLine($"Peer Connection Initiated with [AF_INET]{remote[0]}:{remote[1]}");
             string authPath = Unquote(Option("auth-user-pass"));
             string[] credentials = authPath != null && File.Exists(authPath) ? File.ReadAllLines(authPath) : new string[0];
-            if (credentials.Length < 2 || !data["users"].AsArray().Any(u => (string)u["vpnUsername"] == credentials[0] && (string)u["vpnPassword"] == credentials[1]))
+            if (credentials.Length < 2 || !data["users"].AsArray().Any(u => (string)u["vpnUsername"] == credentials[0] && (string)u["vpnPassword"] == credentials[1]
+                && DateTime.Parse((string)u["subscriptionExpires"], CultureInfo.InvariantCulture) >= DateTime.UtcNow.Date))
             {
                 Console.WriteLine("AUTH: Received control message: AUTH_FAILED");
                 Console.WriteLine("SIGTERM[soft,auth-failure] received, process exiting");

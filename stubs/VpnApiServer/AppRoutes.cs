@@ -71,9 +71,10 @@ namespace VpnApiStandIn
         {
             string code = RandomNumberGenerator.GetHexString(32, true);
             _signInCodes[code] = username;
-            context.Response.Redirect("http://localhost/sso?code=" + code + "&scope=openid");
-            context.Response.Close();
-            return Task.CompletedTask;
+            // The browser goes on by itself, as after a sign-in form's script: the app's WebBrowser raises
+            // Navigating for that, not for an HTTP redirect.
+            string url = "http://localhost/sso?code=" + code + "&scope=openid";
+            return Html(context, 200, $"<meta http-equiv=\"refresh\" content=\"0;url={url}\"><a href=\"{url}\">Continue</a>");
         }
 
         /// <summary>

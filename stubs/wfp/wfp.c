@@ -3,11 +3,12 @@
  * the IP helper API and RtlCreateServiceSid are Windows itself). It exports the calls FFPSharp
  * makes, with the Windows signatures and structure layouts, and keeps the engine in memory: one
  * store of providers, sublayers and filters shared by all sessions, filter ids, one explicit
- * transaction at a time (commit keeps, abort rolls back), and removal of a dynamic session's
+ * transaction at a time (another session's begin waits for it; commit keeps, abort rolls back), and removal of a dynamic session's
  * objects when it closes. Interfaces come from the Linux host. Built by the test project.
  */
 #include <ctype.h>
 #include <net/if.h>
+#include <pthread.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -108,36 +109,57 @@ DWORD FwpmEngineOpen0(const uint16_t *serverName, uint32_t authnService, void *a
     return 0;
 }
 
+static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
+static pthread_cond_t txnEnded = PTHREAD_COND_INITIALIZER;
+
+/* Called with the lock held: waits until no other session's transaction is open. */
+static void waitForOthers(void *e) { while (txn && txn != e) pthread_cond_wait(&txnEnded, &lock); }
+
+static DWORD endTxn(void *e, int keep)
+{
+    if (!txn || txn != e) return FWP_E_NO_TXN_IN_PROGRESS;
+    if (!keep) copy(&live, &saved);
+    txn = NULL;
+    pthread_cond_broadcast(&txnEnded);
+    return 0;
+}
+
 DWORD FwpmTransactionBegin0(void *engineHandle, uint32_t flags)
 {
-    if (txn) return FWP_E_TXN_IN_PROGRESS;
-    copy(&saved, &live);
-    txn = engineHandle;
-    return 0;
+    pthread_mutex_lock(&lock);
+    waitForOthers(engineHandle);
+    DWORD result = txn ? FWP_E_TXN_IN_PROGRESS : 0;
+    if (!txn) { copy(&saved, &live); txn = engineHandle; }
+    pthread_mutex_unlock(&lock);
+    return result;
 }
 
 DWORD FwpmTransactionCommit0(void *engineHandle)
 {
-    if (!txn || txn != engineHandle) return FWP_E_NO_TXN_IN_PROGRESS;
-    txn = NULL;
-    return 0;
+    pthread_mutex_lock(&lock);
+    DWORD result = endTxn(engineHandle, 1);
+    pthread_mutex_unlock(&lock);
+    return result;
 }
 
 DWORD FwpmTransactionAbort0(void *engineHandle)
 {
-    if (!txn || txn != engineHandle) return FWP_E_NO_TXN_IN_PROGRESS;
-    copy(&live, &saved);
-    txn = NULL;
-    return 0;
+    pthread_mutex_lock(&lock);
+    DWORD result = endTxn(engineHandle, 0);
+    pthread_mutex_unlock(&lock);
+    return result;
 }
 
 /* Closing aborts the session's open transaction; a dynamic session (flag 1) takes its objects with it. */
 DWORD FwpmEngineClose0(void *engineHandle)
 {
     ENGINE *e = engineHandle;
-    if (txn == e) FwpmTransactionAbort0(e);
+    pthread_mutex_lock(&lock);
+    waitForOthers(e);
+    endTxn(e, 0);
     if (e->flags & 1u)
         for (size_t i = live.n; i-- > 0;) if (live.o[i].session == e) del(&live.o[i]);
+    pthread_mutex_unlock(&lock);
     free(e);
     return 0;
 }

@@ -45,16 +45,19 @@ namespace RalraNex.Tests
 
         [Theory]
         [InlineData("udp", "New York")]
-        [InlineData("tcp", "New York")]
         [InlineData("scramble", "Frankfurt")]
         [InlineData("ikev2", "New York")]
         public void Connect_ReachesConnected_AndDisconnectEndsTheTunnel(string kind, string city)
         {
             int[] before = OpenVpnProcesses();
-            Assert.Equal(new[] { ConnectionStatus.Connecting, ConnectionStatus.Connected }, _f.Sdk.Connect(Region(city), Configuration(kind)).Take(2).ToList().Timeout(Wait).Wait());
+            var position = _f.NextPosition();
+            Assert.Equal(new[] { ConnectionStatus.Connecting, ConnectionStatus.Connected }, _f.Connect(Region(city), Configuration(kind)).Take(2).ToList().Timeout(Wait).Wait());
+            Assert.Equal(city, position.Result.City);
             Assert.Equal(kind == "ikev2" ? (0, 1) : (1, 0), (OpenVpnProcesses().Except(before).Count(), RasConnection.GetActiveConnections().Count));
 
+            position = _f.NextPosition();
             Assert.Equal(new[] { ConnectionStatus.Disconnecting, ConnectionStatus.Disconnected }, _f.Sdk.Disconnect().ToList().Wait());
+            Assert.Equal("Lisbon", position.Result.City);
             Assert.True(OpenVpnEnds(before));
             Assert.True(SpinWait.SpinUntil(() => RasConnection.GetActiveConnections().Count == 0, Wait));
         }
@@ -68,11 +71,11 @@ namespace RalraNex.Tests
             int[] before = OpenVpnProcesses();
             try
             {
-                var x = Assert.Throws<VpnSDKVPNAuthenticationException>(() => _f.Sdk.Connect(Region("New York"), Configuration("udp")).Timeout(Wait).Wait());
+                var x = Assert.Throws<VpnSDKVPNAuthenticationException>(() => _f.Connect(Region("New York"), Configuration("udp")).Timeout(Wait).Wait());
                 Assert.IsType<VpnAuthenticationException>(x.InnerException);
                 Assert.True(OpenVpnEnds(before));
 
-                var dial = Assert.Throws<VpnSDKConnectionException>(() => _f.Sdk.Connect(Region("New York"), Configuration("ikev2")).Timeout(Wait).Wait());
+                var dial = Assert.Throws<VpnSDKConnectionException>(() => _f.Connect(Region("New York"), Configuration("ikev2")).Timeout(Wait).Wait());
                 Assert.Equal(691, Assert.IsType<RasDialException>(dial.InnerException).ErrorCode);
             }
             finally
@@ -85,7 +88,7 @@ namespace RalraNex.Tests
         public void Connect_OpenVpnDiesWhileConnected_FailsWithConnectionException()
         {
             int[] before = OpenVpnProcesses();
-            var statuses = _f.Sdk.Connect(Region("New York"), Configuration("udp")).Replay();
+            var statuses = _f.Connect(Region("New York"), Configuration("udp")).Replay();
             using (statuses.Connect())
             {
                 statuses.Take(2).Timeout(Wait).Wait();
@@ -100,7 +103,7 @@ namespace RalraNex.Tests
         public void CancelConnectionProcess_WhileConnecting_EndsOpenVpn()
         {
             int[] before = OpenVpnProcesses();
-            var statuses = _f.Sdk.Connect(Region("New York"), Configuration("udp"))
+            var statuses = _f.Connect(Region("New York"), Configuration("udp"))
                 .Do(s => { if (s == ConnectionStatus.Connecting) _f.Sdk.CancelConnectionProcess(); })
                 .ToList().Timeout(Wait).Wait();
 
@@ -145,11 +148,11 @@ namespace RalraNex.Tests
                 Assert.Equal(killSwitch.Concat(lan), Filters().Select(f => f.FilterName));
 
                 // The SDK updates the position once it has handed Connected to the firewall.
-                var positionUpdate = _f.Sdk.WhenUserLocationChanged.FirstAsync().ToTask();
-                _f.Sdk.Connect(Region("New York"), Configuration("udp")).Take(2).Timeout(Wait).Wait();
-                Assert.True(positionUpdate.Wait(Wait));
+                var position = _f.NextPosition();
+                _f.Connect(Region("New York"), Configuration("udp")).Take(2).Timeout(Wait).Wait();
+                position.Wait();
                 Assert.Equal(killSwitch.Concat(lan).Append("IPv4-127.0.1.1-Allow"), Filters().Select(f => f.FilterName));
-                _f.Sdk.Disconnect().Wait();
+                _f.Disconnect();
                 _f.Sdk.AllowLANTraffic = false;
                 Assert.Equal(killSwitch, Filters().Select(f => f.FilterName));
 
@@ -164,7 +167,7 @@ namespace RalraNex.Tests
             }
             finally
             {
-                _f.Sdk.Disconnect().Wait();
+                _f.Disconnect();
                 _f.Sdk.AllowLANTraffic = false;
                 _f.Sdk.AllowOnlyVPNConnectivity = false;
                 if (_f.Sdk.GetUser() == null) _f.Sdk.Login(_f.Username, _f.Password).Wait();

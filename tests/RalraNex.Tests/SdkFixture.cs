@@ -3,16 +3,16 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Reactive.Linq;
+using System.Reactive.Threading.Tasks;
+using System.Threading;
+using System.Threading.Tasks;
+using VpnSDK.Public.Entities;
 using VpnApiStandIn;
 using VpnSDK.Public;
 using VpnSDK.Public.Enums;
 using VpnSDK.Public.Interfaces;
 using VpnSDK.Public.Messages;
 using Xunit;
-
-// The SDK calls back on the caller's synchronization context: the app's dispatcher keeps the order of the calls,
-// xunit's own context (used when its threads are limited) does not, so the tests run with none.
-[assembly: CollectionBehavior(MaxParallelThreads = -1)]
 
 namespace RalraNex.Tests
 {
@@ -77,7 +77,34 @@ namespace RalraNex.Tests
             }
         }
 
-        public void Dispose() => Server.Dispose();
+        /// <summary>
+        /// Connects once the SDK takes a new connection: Connect answers null while the last one is still ending.
+        /// </summary>
+        public IObservable<ConnectionStatus> Connect(ILocation location, IConnectionConfiguration configuration)
+        {
+            IObservable<ConnectionStatus> connection = null;
+            Assert.True(SpinWait.SpinUntil(() => (connection = Sdk.Connect(location, configuration)) != null, TimeSpan.FromSeconds(30)));
+            return connection;
+        }
+
+        public Task<PositionInfoEventArgs> NextPosition()
+            => Sdk.WhenUserLocationChanged.FirstAsync(p => p.Status == PositionInfoStatus.Updated).Timeout(TimeSpan.FromSeconds(30)).ToTask();
+
+        /// <summary>
+        /// Disconnects and waits for the position update that follows, so that it does not reach the next test.
+        /// </summary>
+        public void Disconnect()
+        {
+            Task<PositionInfoEventArgs> position = NextPosition();
+            Sdk.Disconnect().Wait();
+            position.Wait();
+        }
+
+        public void Dispose()
+        {
+            Sdk.Disconnect().Wait();
+            Server.Dispose();
+        }
     }
 
     [CollectionDefinition("Sdk")]

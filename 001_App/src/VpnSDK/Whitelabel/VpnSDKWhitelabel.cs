@@ -82,7 +82,7 @@ namespace VpnSDK.Whitelabel
                 _logger.Error(e, StringTable.Get(150));
             }
 
-            _connectionManager = VpnConnectionManager.Create(LogManager.Configuration, configuration.GetOpenVpnPath(), configuration.GetTapDriverPath());
+            _connectionManager = VpnConnectionManager.Create(LogManager.Configuration, configuration.GetOpenVpnPath(), configuration.GetTapDriverPath(), configuration);
 
             _logger.Info(StringTable.Get(222));
 

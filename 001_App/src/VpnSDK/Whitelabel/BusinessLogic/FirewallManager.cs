@@ -138,7 +138,7 @@ namespace VpnSDK.Whitelabel.BusinessLogic
                 // The tunnel itself: the IKEv2 (PPP) or TAP adapter.
                 foreach (NetworkInterface adapter in Task.Run(NetworkInterfacesHelper.GetAllNetworkInterfaces).Result ?? new List<NetworkInterface>())
                 {
-                    if (adapter.NetworkInterfaceType != NetworkInterfaceType.Ppp && !VpnConnectionManager.IsTapAdapter(adapter)) continue;
+                    if (adapter.NetworkInterfaceType != NetworkInterfaceType.Ppp && !VpnConnectionManager.IsTapAdapter(adapter, _configuration)) continue;
 
                     foreach (IPVersion version in new[] { IPVersion.IPv4, IPVersion.IPv6 })
                     {

@@ -8,6 +8,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
+using System.Reactive.Concurrency;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Text.RegularExpressions;
@@ -30,12 +31,9 @@ namespace VpnSDK.Whitelabel.BusinessLogic
     /// </summary>
     internal class VpnConnectionManager
     {
-        private const string TapDeviceDescription = "TAP-Windows Adapter V9";
-        private const string TapDeviceName = "tap0901";
         private const string TapInstallerFileName = "tapinstall.exe";
         private const string TapDriverInfFileName = "OemVista.inf";
         private const string RasEntryName = "VpnSDK IKEv2";
-        private const string RasDeviceName = "WAN Miniport (IKEv2)";
         private const string InitializationCompleted = "Initialization Sequence Completed";
 
         // OpenVPN announces a signal as e.g. "SIGTERM[soft,auth-failure] received, process exiting".
@@ -44,16 +42,22 @@ namespace VpnSDK.Whitelabel.BusinessLogic
         private readonly Logger _logger;
         private readonly string _openVpnPath;
         private readonly string _tapDriverPath;
+        private readonly SdkConfiguration _configuration;
 
-        private VpnConnectionManager(LoggingConfiguration loggingConfiguration, string openVpnPath, string tapDriverPath)
+        private VpnConnectionManager(LoggingConfiguration loggingConfiguration, string openVpnPath, string tapDriverPath, SdkConfiguration configuration)
         {
             _logger = (loggingConfiguration?.LogFactory ?? LogManager.LogFactory).GetLogger(nameof(VpnConnectionManager));
             _openVpnPath = openVpnPath;
             _tapDriverPath = tapDriverPath;
+            _configuration = configuration;
         }
 
-        public static VpnConnectionManager Create(LoggingConfiguration loggingConfiguration, string openVpnPath, string tapDriverPath)
-            => new VpnConnectionManager(loggingConfiguration, openVpnPath, tapDriverPath);
+        /// <summary>
+        /// The configuration's OpenVPN settings name the certificate, the config file and the TAP adapter; its RAS
+        /// settings the IKEv2 device.
+        /// </summary>
+        public static VpnConnectionManager Create(LoggingConfiguration loggingConfiguration, string openVpnPath, string tapDriverPath, SdkConfiguration configuration)
+            => new VpnConnectionManager(loggingConfiguration, openVpnPath, tapDriverPath, configuration);
 
         /// <summary>
         /// Connects to the server; the subscription's disposal ends the connection, the cancellation aborts it while connecting.
@@ -67,9 +71,10 @@ namespace VpnSDK.Whitelabel.BusinessLogic
                 : ConnectOpenVpn(server, cancellation.Token, vpnUser));
         }
 
-        // The app's handlers touch its windows: results come back on the caller's context (its UI thread) where it has one.
+        // The app's handlers touch its windows: results come back on the caller's context (its UI thread) where it has one,
+        // in their order whatever the context does with what is posted to it.
         private static IObservable<T> OnCallersContext<T>(IObservable<T> source)
-            => SynchronizationContext.Current is SynchronizationContext context ? source.ObserveOn(context) : source;
+            => SynchronizationContext.Current is SynchronizationContext context ? source.ObserveOn(new SynchronizationContextScheduler(context)) : source;
 
         private IObservable<ConnectionStatus> ConnectOpenVpn(Server server, CancellationToken cancellation, VpnUser vpnUser)
             => Observable.Create<ConnectionStatus>(observer =>
@@ -83,13 +88,16 @@ namespace VpnSDK.Whitelabel.BusinessLogic
                 observer.OnNext(ConnectionStatus.Connecting);
 
                 string directory = Path.GetDirectoryName(_openVpnPath);
+                VpnSDK.Public.OpenVpnConfiguration settings = _configuration.OpenVpnConfiguration;
                 OpenVpnConfiguration configuration;
                 try
                 {
                     configuration = new OpenVpnConfigurationBuilder()
                         .SetOpenVpnDirectory(directory)
                         .SetOpenVpnFileName(Path.GetFileName(_openVpnPath))
-                        .SetConfigurationDirectory(directory)
+                        .SetConfigurationDirectory(_configuration.GetOpenVpnConfigDirectory())
+                        .SetConfigurationFileName(settings.OpenVpnConfigFileName ?? "openvpn.config")
+                        .SetCertificateFileName(settings.OpenVpnCertificateFileName)
                         .SetServer(server)
                         .SetCredentials(vpnUser)
                         .SetScrambleMode(server.ConnectionType == ConnectionType.OpenVpnTcpScramble ? OpenVpnScrambleMode.Obfuscate : OpenVpnScrambleMode.None)
@@ -215,7 +223,7 @@ namespace VpnSDK.Whitelabel.BusinessLogic
                 {
                     phoneBook.Open(phoneBookPath);
                     phoneBook.Entries.Remove(RasEntryName);
-                    phoneBook.Entries.Add(RasEntry.CreateVpnEntry(RasEntryName, server.IPAddress.ToString(), RasVpnStrategy.IkeV2Only, RasDevice.Create(RasDeviceName, RasDeviceType.Vpn)));
+                    phoneBook.Entries.Add(RasEntry.CreateVpnEntry(RasEntryName, server.IPAddress.ToString(), RasVpnStrategy.IkeV2Only, RasDevice.Create(_configuration.RasConfiguration?.RasDeviceDescription, RasDeviceType.Vpn)));
                 }
 
                 RasHandle handle;
@@ -248,10 +256,11 @@ namespace VpnSDK.Whitelabel.BusinessLogic
             => RasConnection.GetActiveConnections().FirstOrDefault(c => c.Handle == handle)?.HangUp();
 
         public bool IsTapDriverInstalled()
-            => Task.Run(NetworkInterfacesHelper.GetAllNetworkInterfaces).Result?.Any(IsTapAdapter) == true;
+            => Task.Run(NetworkInterfacesHelper.GetAllNetworkInterfaces).Result?.Any(a => IsTapAdapter(a, _configuration)) == true;
 
-        internal static bool IsTapAdapter(NetworkInterface adapter)
-            => adapter.Description.StartsWith(TapDeviceDescription) || adapter.Name == TapDeviceName;
+        internal static bool IsTapAdapter(NetworkInterface adapter, SdkConfiguration configuration)
+            => configuration.OpenVpnConfiguration is VpnSDK.Public.OpenVpnConfiguration settings
+               && (settings.TapDeviceDescription != null && adapter.Description.StartsWith(settings.TapDeviceDescription) || adapter.Name == settings.TapDeviceName);
 
         /// <summary>
         /// Runs the TAP driver installer; reports whether the adapter is there afterwards.
@@ -259,7 +268,7 @@ namespace VpnSDK.Whitelabel.BusinessLogic
         public IObservable<bool> InstallTapDriver()
             => OnCallersContext(Observable.Start(() =>
             {
-                var startInfo = new ProcessStartInfo(Path.Combine(_tapDriverPath, TapInstallerFileName), $"install \"{Path.Combine(_tapDriverPath, TapDriverInfFileName)}\" {TapDeviceName}")
+                var startInfo = new ProcessStartInfo(Path.Combine(_tapDriverPath, TapInstallerFileName), $"install \"{Path.Combine(_tapDriverPath, TapDriverInfFileName)}\" {_configuration.OpenVpnConfiguration?.TapDeviceName}")
                 {
                     UseShellExecute = false,
                     CreateNoWindow = true,
