@@ -133,14 +133,7 @@ namespace VpnApiStandIn
                 + "<p><input name=\"password\" type=\"password\" placeholder=\"Password\"></p>"
                 + $"<p><button type=\"submit\">{title}</button>{(canCancel ? " <a href=\"/signup?deny=1\">Cancel</a>" : "")}</p></form>");
 
-        private static async Task Html(HttpListenerContext context, int status, string body)
-        {
-            byte[] bytes = Encoding.UTF8.GetBytes("<!DOCTYPE html><html><head><meta charset=\"utf-8\"><title>RalraNex</title></head><body>" + body + "</body></html>");
-            context.Response.StatusCode = status;
-            context.Response.ContentType = "text/html; charset=utf-8";
-            context.Response.ContentLength64 = bytes.Length;
-            await context.Response.OutputStream.WriteAsync(bytes);
-            context.Response.Close();
-        }
+        private static Task Html(HttpListenerContext context, int status, string body)
+            => Send(context, status, "text/html; charset=utf-8", "<!DOCTYPE html><html><head><meta charset=\"utf-8\"><title>RalraNex</title></head><body>" + body + "</body></html>");
     }
 }

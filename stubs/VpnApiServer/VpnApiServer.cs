@@ -292,11 +292,14 @@ namespace VpnApiStandIn
         public static Task Error(HttpListenerContext context, int status, string error, string message)
             => WriteJson(context, status, new Dictionary<string, object> { ["error"] = error, ["message"] = message });
 
-        public static async Task WriteJson(HttpListenerContext context, int status, object body)
+        public static Task WriteJson(HttpListenerContext context, int status, object body)
+            => Send(context, status, "application/json", JsonSerializer.Serialize(body));
+
+        public static async Task Send(HttpListenerContext context, int status, string contentType, string text)
         {
-            byte[] bytes = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(body));
+            byte[] bytes = Encoding.UTF8.GetBytes(text);
             context.Response.StatusCode = status;
-            context.Response.ContentType = "application/json";
+            context.Response.ContentType = contentType;
             context.Response.ContentLength64 = bytes.Length;
             await context.Response.OutputStream.WriteAsync(bytes);
             context.Response.Close();
