@@ -100,6 +100,32 @@ namespace RalraNex.Tests
         }
 
         [Fact]
+        public void Ikev2ConnectionDropped_FailsWithConnectionException_ButDisconnectEndsWithout()
+        {
+            var statuses = _f.Connect(Region("New York"), Configuration("ikev2")).Replay();
+            using (statuses.Connect())
+            {
+                var position = _f.NextPosition();
+                statuses.Take(2).Timeout(Wait).Wait();
+                position.Wait();
+                _f.Disconnect();
+                Assert.Throws<TimeoutException>(() => statuses.Timeout(TimeSpan.FromSeconds(3)).Wait());
+            }
+
+            statuses = _f.Connect(Region("New York"), Configuration("ikev2")).Replay();
+            using (statuses.Connect())
+            {
+                var position = _f.NextPosition();
+                statuses.Take(2).Timeout(Wait).Wait();
+                position.Wait();
+                RasConnection.GetActiveConnections().Single().HangUp();
+
+                var x = Assert.Throws<VpnSDKConnectionException>(() => statuses.Timeout(Wait).Wait());
+                Assert.IsType<VpnException>(x.InnerException);
+            }
+        }
+
+        [Fact]
         public void CancelConnectionProcess_WhileConnecting_EndsOpenVpn()
         {
             int[] before = OpenVpnProcesses();

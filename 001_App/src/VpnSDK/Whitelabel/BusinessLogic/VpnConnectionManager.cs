@@ -35,6 +35,7 @@ namespace VpnSDK.Whitelabel.BusinessLogic
         private const string TapDriverInfFileName = "OemVista.inf";
         private const string RasEntryName = "VpnSDK IKEv2";
         private const string InitializationCompleted = "Initialization Sequence Completed";
+        private static readonly TimeSpan RasConnectionCheckInterval = TimeSpan.FromSeconds(1);
 
         // OpenVPN announces a signal as e.g. "SIGTERM[soft,auth-failure] received, process exiting".
         private static readonly Regex SignalLine = new Regex(@"SIG\w+\[(soft|hard),([\w-]*)\] received");
@@ -242,14 +243,21 @@ namespace VpnSDK.Whitelabel.BusinessLogic
 
                 observer.OnNext(ConnectionStatus.Connected);
 
+                // A dropped connection leaves the active ones: it is looked for there, as the OpenVPN path watches its process.
                 try
                 {
-                    await Task.Delay(Timeout.Infinite, token);
+                    while (RasConnection.GetActiveConnections().Any(c => c.Handle == handle))
+                    {
+                        await Task.Delay(RasConnectionCheckInterval, token);
+                    }
                 }
                 catch (OperationCanceledException)
                 {
                     HangUp(handle);
+                    return;
                 }
+
+                throw new VpnException("The IKEv2 connection was lost.");
             });
 
         private static void HangUp(RasHandle handle)
