@@ -103,9 +103,9 @@ namespace RalraNex.Tests
         public void Ikev2ConnectionDropped_FailsWithConnectionException_ButDisconnectEndsWithout()
         {
             var statuses = _f.Connect(Region("New York"), Configuration("ikev2")).Replay();
+            var position = _f.NextPosition();
             using (statuses.Connect())
             {
-                var position = _f.NextPosition();
                 statuses.Take(2).Timeout(Wait).Wait();
                 position.Wait();
                 _f.Disconnect();
@@ -113,9 +113,9 @@ namespace RalraNex.Tests
             }
 
             statuses = _f.Connect(Region("New York"), Configuration("ikev2")).Replay();
+            position = _f.NextPosition();
             using (statuses.Connect())
             {
-                var position = _f.NextPosition();
                 statuses.Take(2).Timeout(Wait).Wait();
                 position.Wait();
                 RasConnection.GetActiveConnections().Single().HangUp();
