@@ -234,6 +234,8 @@ DWORD FwpmGetAppIdFromFileName0(const uint16_t *fileName, BYTE_BLOB **appId)
     return 0;
 }
 
+void FwpmFreeMemory0(void **p) { free(*p); *p = NULL; }
+
 /* ---- iphlpapi.dll ---- */
 
 typedef struct {

@@ -1,7 +1,9 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.NetworkInformation;
+using System.Reflection;
 using VpnCommonFramework.Network.Filtering;
 using VpnCommonFramework.Network.Filtering.FFPSharp;
 using VpnCommonFramework.Network.Filtering.Filters.IPv4;
@@ -13,17 +15,22 @@ namespace RalraNex.Tests
     {
         // Whether each engine filter id is present, seen from a session of its own: each is deleted
         // inside a transaction that is then aborted.
-        static bool[] InEngine(params ulong[] ids)
+        static bool[] InEngine(params ulong[] ids) => DeleteFromEngine(false, ids);
+
+        // Deletes each engine filter id in a session of its own, then commits or aborts; tells which were present.
+        static bool[] DeleteFromEngine(bool commit, params ulong[] ids)
         {
             var session = new FWPM_SESSION0();
             IntPtr handle = IntPtr.Zero;
             Assert.Equal(0u, WFPNativeMethods.FwpmEngineOpen0(null, 10u, IntPtr.Zero, ref session, ref handle));
             Assert.Equal(0u, WFPNativeMethods.FwpmTransactionBegin0(handle, 0));
             bool[] found = ids.Select(id => WFPNativeMethods.FwpmFilterDeleteById0(handle, id) == 0).ToArray();
-            Assert.Equal(0u, WFPNativeMethods.FwpmTransactionAbort0(handle));
+            Assert.Equal(0u, commit ? WFPNativeMethods.FwpmTransactionCommit0(handle) : WFPNativeMethods.FwpmTransactionAbort0(handle));
             WFPNativeMethods.FwpmEngineClose0(handle);
             return found;
         }
+
+        static FFPManager Manager(FFPSharp ffp) => (FFPManager)typeof(FFPSharp).GetField("_ffpManager", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(ffp);
 
         [Fact]
         public void FFPSharp_AddsThreeEngineFiltersPerNetworkFilter_AndRemovesThem()
@@ -51,6 +58,35 @@ namespace RalraNex.Tests
             Assert.All(InEngine(v4Ids), Assert.False);
             Assert.All(InEngine(engine.SelectMany(f => f.internalFilterIdList).ToArray()), Assert.True);
             Assert.Equal(2, ffp.Filters.Count);
+        }
+
+        [Fact]
+        public void AddFilter_LaterFilterFails_RollsBackWithoutKeepingIds()
+        {
+            using var ffp = new FFPSharp("FFPSharpTests-Rollback");
+            var good = new FFPFilter("good", FFPFilter.FilterAction.Allow, 5);
+            good.AddPortCondition(53);
+            var bad = new FFPFilter("bad", FFPFilter.FilterAction.Deny, 2) { IPVersion = FFPFilter.FilterIPVersion.IPv6 };
+            bad.AddIPv4DestinationCondition(IPAddress.Loopback, IPAddress.None);
+
+            Assert.Throws<InvalidOperationException>(() => Manager(ffp).AddFilter(good, bad));
+            Assert.Empty(good.internalFilterIdList);
+        }
+
+        [Fact]
+        public void Remove_FilterIdGoneFromEngine_FailsAndKeepsTheFilter()
+        {
+            using var ffp = new FFPSharp("FFPSharpTests-Gone");
+            var loopback = new IPv4LoopbackAllowFilter();
+            ffp.Filters.Add(loopback);
+            var ids = ffp.Filters._ffpFilters[0].internalFilterIdList;
+            Assert.All(DeleteFromEngine(true, ids[0]), Assert.True);
+
+            Assert.Throws<InvalidOperationException>(() => ffp.Filters.Remove(loopback));
+            Assert.Single(ffp.Filters);
+            Assert.All(InEngine(ids.Skip(1).ToArray()), Assert.True);
+            // The gone id is forgotten so that Dispose can clear the rest.
+            ids.RemoveAt(0);
         }
 
         [Fact]

@@ -153,6 +153,12 @@ namespace VpnCommonFramework.Network.Filtering.FFPSharp
         public List<UInt64> internalFilterIdList;
 
         /// <summary>
+        /// The added conditions, kept alive with the filter: the copied condition structs point at
+        /// memory that each frees when it is collected.
+        /// </summary>
+        readonly List<FFPCondition> _conditions = new List<FFPCondition>();
+
+        /// <summary>
         /// Gets or sets the name of the filter.
         /// </summary>
         public string Name
@@ -315,6 +321,7 @@ namespace VpnCommonFramework.Network.Filtering.FFPSharp
             // The count is raised only after the copy, so a throwing copy leaves the count
             // unchanged.
             Filter.m_filter.numFilterConditions += 1;
+            _conditions.Add(condition);
         }
 
         /// <summary>

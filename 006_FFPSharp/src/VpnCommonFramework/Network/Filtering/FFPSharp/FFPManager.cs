@@ -2,8 +2,8 @@
  * Owns a WFP engine session and registers a provider and sublayer under names derived from one
  * engine name. AddFilter adds each filter once to each of three ALE layers for its IP version
  * inside one transaction and records the returned ids. RemoveFilter deletes those ids in another
- * transaction. A ManualResetEventSlim admits one transaction at a time, and a failed begin, add or
- * commit aborts and retries recursively up to a fixed count. The constructor opens the session,
+ * transaction. A ManualResetEventSlim admits one transaction at a time, and a failed begin, add,
+ * delete or commit aborts and retries recursively up to a fixed count. The constructor opens the session,
  * InstallEngine must run before filters are added, and FFPSharp clears its filters before calling
  * RemoveEngine.
  */
@@ -136,10 +136,14 @@ namespace VpnCommonFramework.Network.Filtering.FFPSharp
                 return true;
 
             // Only one operational transaction can be processed at a time; otherwise, the transaction object will abort.
-            _transactionMres.Wait();
-            // Reset closes the gate for the whole transaction. Every exit path below must call
-            // Set, or later callers block.
-            _transactionMres.Reset();
+            // The lock makes Wait and Reset one step, so two callers cannot both pass the open gate.
+            lock (_transactionMres)
+            {
+                _transactionMres.Wait();
+                // Reset closes the gate for the whole transaction. Every exit path below must call
+                // Set, or later callers block.
+                _transactionMres.Reset();
+            }
 
             // A failed begin aborts, reopens the gate and retries with the attempt count raised by
             // one.
@@ -184,11 +188,12 @@ namespace VpnCommonFramework.Network.Filtering.FFPSharp
                         FWPM_FILTER0 nativeFilter = filter.GetNativeFilter();
 
                         // Any add failure aborts the whole transaction, which rolls back every
-                        // filter and layer added earlier in this call. The retry then starts again
-                        // from the first filter.
+                        // filter and layer added earlier in this call, so their ids are dropped too.
+                        // The retry then starts again from the first filter.
                         if (WFPNativeMethods.FwpmFilterAdd0(_nativeManager.m_hEngineHandle, ref nativeFilter, IntPtr.Zero, ref filterId) != 0)
                         {
                             WFPNativeMethods.FwpmTransactionAbort0(_nativeManager.m_hEngineHandle);
+                            Array.ForEach(filters, f => f?.internalFilterIdList.Clear());
                             _transactionMres.Set();
                             return AddFilter(filters, attemptCount + 1);
                         }
@@ -203,10 +208,11 @@ namespace VpnCommonFramework.Network.Filtering.FFPSharp
                 }
             }
 
-            // A failed commit aborts and retries the full set of filters.
+            // A failed commit aborts, drops the rolled-back ids and retries the full set of filters.
             if (WFPNativeMethods.FwpmTransactionCommit0(_nativeManager.m_hEngineHandle) != 0)
             {
                 WFPNativeMethods.FwpmTransactionAbort0(_nativeManager.m_hEngineHandle);
+                Array.ForEach(filters, f => f?.internalFilterIdList.Clear());
                 _transactionMres.Set();
                 return AddFilter(filters, attemptCount + 1);
             }
@@ -258,9 +264,11 @@ namespace VpnCommonFramework.Network.Filtering.FFPSharp
             
             result = WFPNativeMethods.FwpmProviderAdd0(_nativeManager.m_hEngineHandle, ref _nativeManager.m_provider, IntPtr.Zero);
 
-            // Besides 0, the code 2150760457 is also accepted, and any other result throws.
+            // Besides 0, the code 2150760457 is also accepted, and any other result aborts the
+            // transaction and throws.
             if (result != 0 && result != 2150760457u)
             {
+                WFPNativeMethods.FwpmTransactionAbort0(_nativeManager.m_hEngineHandle);
                 throw new Exception($"Unable to add provider. {result}");
             }
 
@@ -270,6 +278,7 @@ namespace VpnCommonFramework.Network.Filtering.FFPSharp
 
             if (result != 0 && result != 2150760457u)
             {
+                WFPNativeMethods.FwpmTransactionAbort0(_nativeManager.m_hEngineHandle);
                 throw new Exception($"Unable to add sublayer. {result}");
             }
 
@@ -286,11 +295,19 @@ namespace VpnCommonFramework.Network.Filtering.FFPSharp
         public bool RemoveEngine()
         {
             uint result = WFPNativeMethods.FwpmTransactionBegin0(_nativeManager.m_hEngineHandle, 0);
+
+            if (result != 0)
+            {
+                throw new Exception($"Unable to remove WFP engine. {result}");
+            }
+
             // Deletion runs in the reverse order of installation: sublayer first, then provider.
+            // A failed delete aborts the transaction and throws.
             result = WFPNativeMethods.FwpmSubLayerDeleteByKey0(_nativeManager.m_hEngineHandle, ref _nativeManager.m_gSublayerKey);
 
             if (result != 0)
             {
+                WFPNativeMethods.FwpmTransactionAbort0(_nativeManager.m_hEngineHandle);
                 throw new Exception($"Unable to remove sublayer. {result}");
             }
 
@@ -298,6 +315,7 @@ namespace VpnCommonFramework.Network.Filtering.FFPSharp
 
             if (result != 0)
             {
+                WFPNativeMethods.FwpmTransactionAbort0(_nativeManager.m_hEngineHandle);
                 throw new Exception($"Unable to remove provider. {result}");
             }
 
@@ -331,9 +349,12 @@ namespace VpnCommonFramework.Network.Filtering.FFPSharp
             uint result = 0;
 
             // Unlike AddFilter, this wait is bounded to 15 seconds, after which the method goes
-            // on.
-            _transactionMres.Wait(TimeSpan.FromSeconds(15));
-            _transactionMres.Reset();
+            // on. The lock makes Wait and Reset one step, as in AddFilter.
+            lock (_transactionMres)
+            {
+                _transactionMres.Wait(TimeSpan.FromSeconds(15));
+                _transactionMres.Reset();
+            }
 
             result = WFPNativeMethods.FwpmTransactionBegin0(_nativeManager.m_hEngineHandle, 0);
 
@@ -350,17 +371,22 @@ namespace VpnCommonFramework.Network.Filtering.FFPSharp
                 if (filterEntry != null)
                 {
                     // Every id that AddFilter recorded is deleted, three per filter for each
-                    // successful add.
+                    // successful add. A failed delete aborts and retries, like a failed add.
                     foreach (var entry in filterEntry.internalFilterIdList)
                     {
                         result = WFPNativeMethods.FwpmFilterDeleteById0(_nativeManager.m_hEngineHandle, entry);
+
+                        if (result != 0)
+                        {
+                            WFPNativeMethods.FwpmTransactionAbort0(_nativeManager.m_hEngineHandle);
+                            _transactionMres.Set();
+                            return RemoveFilter(filters, attemptCount + 1);
+                        }
                     }
                 }
             }
 
             result = WFPNativeMethods.FwpmTransactionCommit0(_nativeManager.m_hEngineHandle);
-            // The gate is reopened as soon as the commit returns, before its result is checked.
-            _transactionMres.Set();
 
             // A failed commit aborts and retries deleting the same ids.
             if (result != 0)
@@ -370,6 +396,9 @@ namespace VpnCommonFramework.Network.Filtering.FFPSharp
                 return RemoveFilter(filters, attemptCount + 1);
             }
 
+            // The gate is reopened once the commit has succeeded, so no other transaction can
+            // begin before a failed one is aborted.
+            _transactionMres.Set();
             return result == 0;
         }
     }

@@ -50,10 +50,13 @@ namespace VpnCommonFramework.Network.Filtering.FFPSharp
             _operationalLock = new object();
             _ffpManager = new FFPManager(engineName);
 
-            // A false result from the commit is reported as an InvalidOperationException, and
-            // Filters is never set.
+            // A false result from the commit closes the session and is reported as an
+            // InvalidOperationException, and Filters is never set.
             if (!_ffpManager.InstallEngine(FFP_ENGINE_SUBLAYER_WEIGHT))
+            {
+                _ffpManager.Dispose();
                 throw new InvalidOperationException("Unable to initialize filtering engine.");
+            }
             
             Filters = new FilterCollection(_ffpManager);
         }

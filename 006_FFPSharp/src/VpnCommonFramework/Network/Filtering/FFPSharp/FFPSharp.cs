@@ -4,7 +4,7 @@
  * defaults to an Equal match on the local interface and owns at most one unmanaged block that
  * backs the value pointer, released on Dispose or finalization. Subclasses fill the value from an
  * adapter, a LUID, a remote port or range, an application id, an IPv4 or IPv6 remote address, or a
- * service SID. FFPFilter.AddCondition copies the native struct into its own array, so the
+ * security descriptor granting a service SID. FFPFilter.AddCondition copies the native struct into its own array, so the
  * pointed-to memory must stay alive until the filter is added to the engine.
  */
 using System;
@@ -150,9 +150,10 @@ namespace VpnCommonFramework.Network.Filtering.FFPSharp
         }
 
         /// <summary>
-        /// Disposes the FFPCondition object.
+        /// Disposes the FFPCondition object. Subclasses that own memory beside the tracked block
+        /// free it before calling this.
         /// </summary>
-        public void Dispose(bool Disposing)
+        public virtual void Dispose(bool Disposing)
         {
             if (Disposed)
             {
@@ -342,6 +343,8 @@ namespace VpnCommonFramework.Network.Filtering.FFPSharp
             Marshal.StructureToPtr(nativePortRangeCondition, conditionValue.Union.rangeValue, true);
 
             Condition.SetConditionValue(conditionValue);
+            // A range value is matched by the range match type, which SetMatchType does not produce.
+            Condition.cFilterCondition.matchType = FWP_MATCH_TYPE.FWP_MATCH_RANGE;
         }
 
     }
@@ -382,11 +385,21 @@ namespace VpnCommonFramework.Network.Filtering.FFPSharp
 
             IntPtr appPathBlob = IntPtr.Zero;
             // FwpmGetAppIdFromFileName0 allocates the blob itself and returns its address through
-            // appPathBlob, which becomes the byteBlob member.
+            // appPathBlob, which becomes the byteBlob member. Dispose hands it back to the engine.
             WFPNativeMethods.FwpmGetAppIdFromFileName0(applicationPath, ref appPathBlob);
             conditionValue.Union.byteBlob = appPathBlob;
 
             Condition.SetConditionValue(conditionValue);
+        }
+
+        /// <summary>
+        /// Frees the engine-allocated application id blob with FwpmFreeMemory0, which zeroes the pointer.
+        /// </summary>
+        public override void Dispose(bool Disposing)
+        {
+            if (Condition.cFilterCondition.conditionValue.Union.byteBlob != IntPtr.Zero)
+                WFPNativeMethods.FwpmFreeMemory0(ref Condition.cFilterCondition.conditionValue.Union.byteBlob);
+            base.Dispose(Disposing);
         }
     }
 
@@ -500,6 +513,11 @@ namespace VpnCommonFramework.Network.Filtering.FFPSharp
                           [In, Out] ref int cbServiceSid);
 
         /// <summary>
+        /// The security descriptor bytes the tracked blob header points at.
+        /// </summary>
+        private IntPtr sdData = IntPtr.Zero;
+
+        /// <summary>
         /// Construct a service FFPCondition.
         /// </summary>
         /// <param name="ServiceName">Name of the service.</param>
@@ -517,27 +535,54 @@ namespace VpnCommonFramework.Network.Filtering.FFPSharp
                 throw new Exception("Invalid service.");
             }
 
-            // The condition compares the user id field against a byte blob that holds the service
-            // SID.
+            // The condition compares the user id field against a byte blob that holds a security
+            // descriptor granting the service SID.
             Condition.SetConditionType(WFPGuids.FWPM_CONDITION_ALE_USER_ID);
 
             FWP_CONDITION_VALUE0 conditionValue = new FWP_CONDITION_VALUE0();
             conditionValue.type = FWP_DATA_TYPE.FWP_SECURITY_DESCRIPTOR_TYPE;
 
-            FWP_BYTE_BLOB blob = new FWP_BYTE_BLOB();
-            // Only the returned length is allocated and copied. For example, a 40-byte SID yields
-            // a 40-byte data block even though the buffer held 1024.
-            blob.size = unchecked((uint)sidDataSize);
-            blob.data = Marshal.AllocHGlobal(sidDataSize);
-            Marshal.Copy(sidData, 0, blob.data, sidDataSize);
+            // A self-relative security descriptor: owner and group LocalSystem (S-1-5-18) at 20 and
+            // 32, and at 44 a DACL whose one access-allowed ACE grants the SID
+            // FWP_ACTRL_MATCH_FILTER (1). Only the returned SID length is copied.
+            byte[] localSystem = { 1, 1, 0, 0, 0, 0, 0, 5, 18, 0, 0, 0 };
+            byte[] descriptor = new byte[60 + sidDataSize];
+            descriptor[0] = 1;
+            BitConverter.GetBytes((ushort)0x8004).CopyTo(descriptor, 2); // SE_SELF_RELATIVE | SE_DACL_PRESENT
+            descriptor[4] = 20; descriptor[8] = 32; descriptor[16] = 44;
+            localSystem.CopyTo(descriptor, 20);
+            localSystem.CopyTo(descriptor, 32);
+            descriptor[44] = 2;
+            BitConverter.GetBytes((ushort)(16 + sidDataSize)).CopyTo(descriptor, 46);
+            descriptor[48] = 1;
+            BitConverter.GetBytes((ushort)(8 + sidDataSize)).CopyTo(descriptor, 54);
+            descriptor[56] = 1;
+            Array.Copy(sidData, 0, descriptor, 60, sidDataSize);
 
-            // The FWP_BYTE_BLOB header is itself marshaled into unmanaged memory, and the sd
-            // member points at it. The value therefore points to a header that in turn points to
-            // the SID bytes.
-            conditionValue.Union.sd = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(FWP_BYTE_BLOB)));
+            FWP_BYTE_BLOB blob = new FWP_BYTE_BLOB();
+            blob.size = unchecked((uint)descriptor.Length);
+            blob.data = sdData = Marshal.AllocHGlobal(descriptor.Length);
+            Marshal.Copy(descriptor, 0, blob.data, descriptor.Length);
+
+            // The FWP_BYTE_BLOB header is the tracked block, and the sd member points at it. The
+            // value therefore points to a header that in turn points to the descriptor bytes.
+            conditionValue.Union.sd = AllocIntPtr(typeof(FWP_BYTE_BLOB));
             Marshal.StructureToPtr(blob, conditionValue.Union.sd, true);
 
             Condition.SetConditionValue(conditionValue);
+        }
+
+        /// <summary>
+        /// Frees the descriptor bytes, then the tracked header.
+        /// </summary>
+        public override void Dispose(bool Disposing)
+        {
+            if (sdData != IntPtr.Zero)
+            {
+                Marshal.FreeHGlobal(sdData);
+                sdData = IntPtr.Zero;
+            }
+            base.Dispose(Disposing);
         }
     }
 }

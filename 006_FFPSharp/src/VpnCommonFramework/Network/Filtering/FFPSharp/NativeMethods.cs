@@ -48,6 +48,9 @@ namespace VpnCommonFramework.Network.Filtering.FFPSharp
         /// </summary>
         [DllImport("fwpuclnt.dll")]
         public static extern uint FwpmGetAppIdFromFileName0([MarshalAs(UnmanagedType.LPWStr)] string fileName, ref IntPtr appId);
+
+        [DllImport("fwpuclnt.dll")]
+        public static extern void FwpmFreeMemory0(ref IntPtr p);
     }
 
     internal static class NetNativeMethods

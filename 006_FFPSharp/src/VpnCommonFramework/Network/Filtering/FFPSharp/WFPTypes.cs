@@ -38,6 +38,7 @@ namespace VpnCommonFramework.Network.Filtering.FFPSharp
     internal enum FWP_MATCH_TYPE
     {
         FWP_MATCH_EQUAL = 0,
+        FWP_MATCH_RANGE = 5,
         FWP_MATCH_NOT_EQUAL = 10
     }
 
