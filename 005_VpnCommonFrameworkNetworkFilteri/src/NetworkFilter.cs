@@ -119,7 +119,7 @@ namespace VpnCommonFramework.Network.Filtering
             }
             else
             {
-                builder.AddIPv6AddressCondition(new IPv6AddressFilterRule(address, 64));
+                builder.AddIPv6AddressCondition(new IPv6AddressFilterRule(address, 128));
             }
 
             return builder.GetResult();

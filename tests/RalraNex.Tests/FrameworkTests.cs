@@ -77,7 +77,7 @@ namespace RalraNex.Tests
 
             var deny = NetworkFilter.CreateBlacklistAddressFilter(IPAddress.Parse("2001:db8::1"));
             Assert.Equal(("IPv6-2001:db8::1-Deny", NetworkFilterPolicy.Deny, IPVersion.IPv6), (deny.FilterName, deny.FilterPolicy, deny.FilterIPAddressFamily));
-            Assert.Equal(64, ((IPv6AddressFilterRule)deny.IPAddressConditions.Single()).Prefix);
+            Assert.Equal(128, ((IPv6AddressFilterRule)deny.IPAddressConditions.Single()).Prefix);
         }
 
         private class CityArea : IArea<CityArea>
