@@ -231,7 +231,7 @@ namespace VpnCommonFramework.Vpn.OpenVpn.Configuration
                    !string.IsNullOrEmpty(_server?.Hostname) &&
                    _server?.Port > 0 &&
                    _server?.Cipher != null &&
-                   _tlsCipherAlgorithms?.Length != 0 &&
+                   _tlsCipherAlgorithms?.Length > 0 &&
                    (_scrambleMode != OpenVpnScrambleMode.XorMask && _scrambleMode != OpenVpnScrambleMode.Obfuscate || !string.IsNullOrEmpty(_server.PresharedKey)) &&
                    _server?.ConnectionType != null;
         }
@@ -374,10 +374,10 @@ namespace VpnCommonFramework.Vpn.OpenVpn.Configuration
             // OpenVPN v2.4.7
             sb.AppendLine("block-outside-dns");
 
-            // Verify server identity by its certificate
+            // Verify server identity by its certificate; the name is quoted, as a subject holds spaces
             if (!string.IsNullOrEmpty(_verifyX509Name))
             {
-                sb.AppendLine("verify-x509-name " + _verifyX509Name + " " + _x509NameVerificationType.ToVpnParameterValue());
+                sb.AppendLine("verify-x509-name \"" + _verifyX509Name + "\" " + _x509NameVerificationType.ToVpnParameterValue());
             }
 
             // Auth username and password

@@ -25,7 +25,7 @@ namespace VpnCommonFramework.Network.Dns
     {
       get
       {
-        UdpClient c = new(UDP_QUERY_IP, 1);
+        using UdpClient c = new(UDP_QUERY_IP, 1);
         var localAddress = ((IPEndPoint)c.Client.LocalEndPoint).Address;
         return NetworkInterface.GetAllNetworkInterfaces().FirstOrDefault(x =>
         {
@@ -33,9 +33,10 @@ namespace VpnCommonFramework.Network.Dns
           {
             if (x.NetworkInterfaceType == global::System.Net.NetworkInformation.NetworkInterfaceType.Ppp ||
                 x.NetworkInterfaceType == global::System.Net.NetworkInformation.NetworkInterfaceType.Tunnel ||
-                x.NetworkInterfaceType == global::System.Net.NetworkInformation.NetworkInterfaceType.Ethernet)
+                x.NetworkInterfaceType == global::System.Net.NetworkInformation.NetworkInterfaceType.Ethernet ||
+                x.NetworkInterfaceType == global::System.Net.NetworkInformation.NetworkInterfaceType.Wireless80211)
             {
-              return x.GetIPProperties().UnicastAddresses.Count(z => z.Address.ToString().Contains(localAddress.ToString())) == 1;
+              return x.GetIPProperties().UnicastAddresses.Count(z => z.Address.Equals(localAddress)) == 1;
             }
           }
           return false;
@@ -53,8 +54,8 @@ namespace VpnCommonFramework.Network.Dns
 
     public static void SetDns(this NetworkInterface NetworkInterfaceInstance, IPAddress[]? DnsAddresses = null)
     {
-      ManagementClass oMClass = new (@"Win32_NetworkAdapterConfiguration");
-      ManagementObjectCollection colMObj = oMClass.GetInstances();
+      using ManagementClass oMClass = new (@"Win32_NetworkAdapterConfiguration");
+      using ManagementObjectCollection colMObj = oMClass.GetInstances();
       bool isDone = false;
       foreach (ManagementObject objMO in colMObj)
       {
@@ -83,8 +84,8 @@ namespace VpnCommonFramework.Network.Dns
 
     public static void SetDhcp(this NetworkInterface NetworkInterfaceInstance)
     {
-      ManagementClass oMClass = new (@"Win32_NetworkAdapterConfiguration");
-      ManagementObjectCollection colMObj = oMClass.GetInstances();
+      using ManagementClass oMClass = new (@"Win32_NetworkAdapterConfiguration");
+      using ManagementObjectCollection colMObj = oMClass.GetInstances();
       bool isDone = false;
       foreach (ManagementObject objMO in colMObj)
       {
@@ -129,7 +130,7 @@ namespace VpnCommonFramework.Network.Dns
       if (dnsAddresses == null ||
           dnsAddresses.Length == 0)
       {
-        global::System.Diagnostics.Process process = new ();
+        using global::System.Diagnostics.Process process = new ();
         global::System.Diagnostics.ProcessStartInfo startInfo = new (@"netsh.exe")
         {
           Arguments = $"interface ipv4 set dns name=\"{interfaceName}\" dhcp",
@@ -145,11 +146,14 @@ namespace VpnCommonFramework.Network.Dns
       {
         foreach (IPAddress dnsAddress in dnsAddresses)
         {
-          global::System.Diagnostics.Process process = new ();
+          using global::System.Diagnostics.Process process = new ();
           global::System.Diagnostics.ProcessStartInfo startInfo = new ()
           {
             FileName = @"netsh.exe",
-            Arguments = $"interface ipv4 set dns name=\"{interfaceName}\" static {dnsAddress}",
+            // The first address replaces the list; the others are added after it.
+            Arguments = dnsAddress.Equals(dnsAddresses[0])
+              ? $"interface ipv4 set dns name=\"{interfaceName}\" static {dnsAddress}"
+              : $"interface ipv4 add dns name=\"{interfaceName}\" {dnsAddress}",
             CreateNoWindow = true,
             WorkingDirectory = Environment.GetFolderPath(Environment.SpecialFolder.System),
             WindowStyle = global::System.Diagnostics.ProcessWindowStyle.Hidden
