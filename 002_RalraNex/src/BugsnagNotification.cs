@@ -20,10 +20,10 @@ namespace RalraNex
             WPFClient.NotifyAsync(new ApplicationException(message));
         }
 
-        public static void EncodeBase64(string base64String)
+        public static string EncodeBase64(string base64String)
         {
             var plainTextBytes = Encoding.UTF8.GetBytes(base64String);
-            Convert.ToBase64String(plainTextBytes);
+            return Convert.ToBase64String(plainTextBytes);
         }
     }
 }

@@ -91,6 +91,9 @@ namespace RalraNex
 
         private void LocationsList_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
+            // A search that swaps or clears the list clears the selection too; that picks nothing.
+            if (LocationsList.SelectedItem == null)
+                return;
             // Picking a row connects at once, so the separate connect button is slid out of view.
             AnimationButton(0);
             MixpanelNotification.SendConnectNotification("LocationsConnect");

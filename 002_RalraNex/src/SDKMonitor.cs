@@ -458,24 +458,11 @@ using System.Configuration;
             // Only regions and best-available entries are shown. The sort resets above 50 changes,
             // and the binding resets Destinations above 25. Dispatcher marshalling keeps the
             // collection changes on the UI thread.
+            bool locationRestored = false;
             _serverListLoader = sdkManager.RegionsList.Connect()
             .Filter(x => x is IRegion || x is IBestAvailable)
             .Sort(LocationsComparer.Ascending(r =>
             {
-                // This sort-key selector also has side effects. When an item's Id matches the
-                // saved ConnectedTo value, setLocation selects it and starts a connection. With no
-                // saved value, "bestavailable" is selected but not connected. The ConnectedTo key
-                // must exist in AppSettings, or ToString throws.
-                if (!string.IsNullOrEmpty(ConfigurationManager.AppSettings["ConnectedTo"].ToString()) && ConfigurationManager.AppSettings["ConnectedTo"].ToString().Equals(r.Id))
-                {
-                    locationName = r;
-                    setLocation(r);
-                }
-                if (r.Id.Equals("bestavailable") && string.IsNullOrEmpty(ConfigurationManager.AppSettings["ConnectedTo"].ToString()))
-                {
-                    locationName = r;
-                    country = "Best Available";
-                }
                 // Regions sort by Country name, and other locations sort by CountryCode.
                 if (r is IRegion region)
                     return region.Country;
@@ -483,7 +470,29 @@ using System.Configuration;
             }), SortOptions.None, null, null, 50)
             .ObserveOnDispatcher()
             .Bind(Destinations, 25)
-            .Subscribe();
+            .Subscribe(_ =>
+            {
+                // Once, on the dispatcher, when the first list arrives: the item whose Id matches
+                // the saved ConnectedTo value is selected by setLocation, which starts a
+                // connection. With no saved value, "bestavailable" is selected but not connected.
+                // The ConnectedTo key must exist in AppSettings, or ToString throws.
+                if (locationRestored || Destinations.Count == 0)
+                    return;
+                locationRestored = true;
+                foreach (ILocation r in Destinations)
+                {
+                    if (!string.IsNullOrEmpty(ConfigurationManager.AppSettings["ConnectedTo"].ToString()) && ConfigurationManager.AppSettings["ConnectedTo"].ToString().Equals(r.Id))
+                    {
+                        locationName = r;
+                        setLocation(r);
+                    }
+                    if (r.Id.Equals("bestavailable") && string.IsNullOrEmpty(ConfigurationManager.AppSettings["ConnectedTo"].ToString()))
+                    {
+                        locationName = r;
+                        country = "Best Available";
+                    }
+                }
+            });
 
         sdkManager.WhenLocationListChanged
           .Subscribe();
@@ -739,7 +748,6 @@ using System.Configuration;
                             blinkingConnection = "";
                             this.reconnectingStatus = Visibility.Visible;
                             isReconnecting = true;
-                            ReconnectCounter++;
                             mainvpnwindow.setNotifyIcon("reconnecting", warning);
                         }
 
@@ -784,6 +792,7 @@ using System.Configuration;
                         Console.WriteLine($"Error: {exception.Message}");
                         // ReconnectCounter counts failed attempts since the last Connected, one
                         // per error callback.
+                        ReconnectCounter++;
                         Console.WriteLine("**************************************************** SECONDS WITHOUT NETWORK : " + ReconnectCounter);
 
                     });

@@ -61,12 +61,12 @@ namespace RalraNex
                 string accessToken = "&scope=";
                 // The code is the text between "code=" and "&scope=". For
                 // ".../sso?code=ab12&scope=openid", x+5 starts at "ab12" and y-x-5 gives a length
-                // of 4. Both markers must be present, with "code=" first, or Substring throws
-                // ArgumentOutOfRangeException.
+                // of 4. Without both markers, "code=" first (an error or a denial), there is no
+                // code and no response, and the splash is shown again.
                 int x = e.Uri.AbsoluteUri.IndexOf(oauthToken);
                 int y = e.Uri.AbsoluteUri.IndexOf(accessToken);
-                string code = e.Uri.AbsoluteUri.Substring(x + oauthToken.Length, y - x - oauthToken.Length);
-                string response = common.GetTokenJSON(ConfigurationManager.AppSettings["exchangeEndPoint"].ToString(), code);
+                string code = x >= 0 && y > x ? e.Uri.AbsoluteUri.Substring(x + oauthToken.Length, y - x - oauthToken.Length) : null;
+                string response = code == null ? null : common.GetTokenJSON(ConfigurationManager.AppSettings["exchangeEndPoint"].ToString(), code);
 
                 // A null or empty token response counts as a failed exchange and returns to the
                 // splash.

@@ -62,8 +62,8 @@ namespace RalraNex
                 string accessToken = "&scope=";
                 int x = e.Uri.AbsoluteUri.IndexOf(oauthToken);
                 int y = e.Uri.AbsoluteUri.IndexOf(accessToken);
-                string code = e.Uri.AbsoluteUri.Substring(x + oauthToken.Length, y - x - oauthToken.Length);
-                string response = common.GetTokenJSON(ConfigurationManager.AppSettings["exchangeEndPoint"].ToString(), code);
+                string code = x >= 0 && y > x ? e.Uri.AbsoluteUri.Substring(x + oauthToken.Length, y - x - oauthToken.Length) : null;
+                string response = code == null ? null : common.GetTokenJSON(ConfigurationManager.AppSettings["exchangeEndPoint"].ToString(), code);
 
                 // Both events are sent whether or not the exchange returned a token.
                 MixpanelNotification.SendNotification("Successful Sign Up");

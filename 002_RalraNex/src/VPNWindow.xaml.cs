@@ -587,7 +587,9 @@ namespace RalraNex
                     break;
                 case "disconnected":
                     // While the height animation from AnimationConnect holds, the visible height
-                    // follows it. The disconnected animation also ends at 350.
+                    // follows it. The disconnected animation also ends at 350. The image comes back
+                    // after "reconnecting" collapsed it.
+                    topImage.Visibility = Visibility.Visible;
                     topImage.Height = 350;
                     topImage.Source = new BitmapImage(new Uri("/Assets/vpn-background.png", UriKind.Relative));
                     gearicon.Source = new BitmapImage(new Uri("/Assets/gearicon.png", UriKind.Relative));
@@ -601,6 +603,7 @@ namespace RalraNex
                     spinner.Margin = new Thickness(0, -65, 0, 0);
                     break;
                 case "error":
+                    topImage.Visibility = Visibility.Visible;
                     topImage.Height = 350;
                     topImage.Source = new BitmapImage(new Uri("/Assets/backgroundError.png", UriKind.Relative));
                     gearicon.Source = new BitmapImage(new Uri("/Assets/gearicondark.png", UriKind.Relative));
@@ -612,7 +615,8 @@ namespace RalraNex
         }
 
         /// <summary>
-        /// Blinks between 0.75 and 0.25 opacity, 1 s each way, until another animation replaces it.
+        /// Blinks between 0.75 and 0.25 opacity, 1 s each way, until another animation replaces it;
+        /// with the spinner collapsed the blink is stopped at once.
         /// </summary>
         public void ReconnectingAnimation()
         {            
@@ -627,7 +631,7 @@ namespace RalraNex
             };
             reconnectingblink.BeginAnimation(OpacityProperty, animation);
             if (spinner.Visibility == Visibility.Collapsed)
-                animation.BeginAnimation(OpacityProperty, null);
+                reconnectingblink.BeginAnimation(OpacityProperty, null);
         }
 
         private void Image_MouseDown(object sender, MouseButtonEventArgs e)

@@ -130,7 +130,13 @@ namespace RalraNex.Tests
         {
             int[] before = OpenVpnProcesses();
             var statuses = _f.Connect(Region("New York"), Configuration("udp"))
-                .Do(s => { if (s == ConnectionStatus.Connecting) _f.Sdk.CancelConnectionProcess(); })
+                .Do(s =>
+                {
+                    if (s != ConnectionStatus.Connecting) return;
+                    // A second Connect while this one is under way ends at once and leaves it be.
+                    Assert.Empty(_f.Sdk.Connect(Region("Frankfurt"), Configuration("udp")).ToList().Wait());
+                    _f.Sdk.CancelConnectionProcess();
+                })
                 .ToList().Timeout(Wait).Wait();
 
             Assert.Equal(new[] { ConnectionStatus.Connecting, ConnectionStatus.Disconnected }, statuses);
@@ -172,6 +178,7 @@ namespace RalraNex.Tests
                 Assert.Empty(Filters());
                 _f.Sdk.AllowOnlyVPNConnectivity = true;
                 Assert.Equal(killSwitch.Concat(lan), Filters().Select(f => f.FilterName));
+                Assert.Equal(new ushort[] { 547, 546 }, Filters().Single(f => f.FilterName == "IPv6-DHCP-Allow-Filter").PortConditions);
 
                 // The SDK updates the position once it has handed Connected to the firewall.
                 var position = _f.NextPosition();

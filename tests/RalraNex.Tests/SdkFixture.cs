@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Reactive.Linq;
 using System.Reactive.Threading.Tasks;
 using System.Threading;
@@ -78,13 +79,13 @@ namespace RalraNex.Tests
         }
 
         /// <summary>
-        /// Connects once the SDK takes a new connection: Connect answers null while the last one is still ending.
+        /// Connects once the SDK takes a new connection: Connect ignores a call while the last one is still ending.
         /// </summary>
         public IObservable<ConnectionStatus> Connect(ILocation location, IConnectionConfiguration configuration)
         {
-            IObservable<ConnectionStatus> connection = null;
-            Assert.True(SpinWait.SpinUntil(() => (connection = Sdk.Connect(location, configuration)) != null, TimeSpan.FromSeconds(30)));
-            return connection;
+            var isConnecting = Sdk.GetType().GetField("_isConnecting", BindingFlags.NonPublic | BindingFlags.Instance);
+            Assert.True(SpinWait.SpinUntil(() => !(bool)isConnecting.GetValue(Sdk), TimeSpan.FromSeconds(30)));
+            return Sdk.Connect(location, configuration);
         }
 
         public Task<PositionInfoEventArgs> NextPosition()

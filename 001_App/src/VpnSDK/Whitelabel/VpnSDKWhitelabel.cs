@@ -262,9 +262,11 @@ namespace VpnSDK.Whitelabel
                 return Observable.Throw<ConnectionStatus>(new VpnSDKNullLocationException(StringTable.Get(688)));
             }
 
+            // A call while a connection is under way or still ending leaves that one be: the
+            // caller gets a sequence that ends at once.
             if (_isConnecting)
             {
-                return null;
+                return Observable.Empty<ConnectionStatus>();
             }
 
             _isConnecting = true;
