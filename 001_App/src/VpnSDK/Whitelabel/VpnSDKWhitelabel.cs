@@ -279,9 +279,11 @@ namespace VpnSDK.Whitelabel
             {
                 _connectionSubscription = _connectionManager.Connect(serverToConnect, _connectCancellation, GetUser()).DistinctUntilChanged().Finally(() =>
                  {
-                     _isConnecting = false;
+                     // The flag is cleared last, so a new Connect cannot set its cancellation before
+                     // this one's is disposed and cleared.
                      _connectCancellation.Dispose();
                      _connectCancellation = null;
+                     _isConnecting = false;
                  }).Subscribe(async status =>
                  {
                      observer.OnNext(status);

@@ -3,9 +3,9 @@
  * engine name. AddFilter adds each filter once to each of three ALE layers for its IP version
  * inside one transaction and records the returned ids. RemoveFilter deletes those ids in another
  * transaction. A ManualResetEventSlim admits one transaction at a time, and a failed begin, add,
- * delete or commit aborts and retries recursively up to a fixed count. The constructor opens the session,
- * InstallEngine must run before filters are added, and FFPSharp clears its filters before calling
- * RemoveEngine.
+ * delete or commit aborts and retries recursively up to a fixed count. The constructor opens the
+ * session, InstallEngine must run before filters are added, and FFPSharp clears its filters before
+ * calling RemoveEngine.
  */
 using System;
 using System.Runtime.InteropServices;

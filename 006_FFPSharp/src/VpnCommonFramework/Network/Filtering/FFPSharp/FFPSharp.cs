@@ -2,10 +2,11 @@
  * Builds single Windows Filtering Platform filter conditions, each wrapping one
  * FWPM_FILTER_CONDITION0 whose field key, match type and value say what to compare. The base class
  * defaults to an Equal match on the local interface and owns at most one unmanaged block that
- * backs the value pointer, released on Dispose or finalization. Subclasses fill the value from an
- * adapter, a LUID, a remote port or range, an application id, an IPv4 or IPv6 remote address, or a
- * security descriptor granting a service SID. FFPFilter.AddCondition copies the native struct into its own array, so the
- * pointed-to memory must stay alive until the filter is added to the engine.
+ * backs the value pointer, released on Dispose or finalization, with any memory a subclass holds
+ * beside it. Subclasses fill the value from an adapter, a LUID, a remote port or range, an
+ * application id, an IPv4 or IPv6 remote address, or a security descriptor granting a service SID.
+ * FFPFilter.AddCondition copies the native struct into its own array, so the pointed-to memory must
+ * stay alive until the filter is added to the engine.
  */
 using System;
 using System.Linq;
