@@ -5,8 +5,8 @@ namespace App.Networking
 {
 	class RasConnectionConfiguration : IRasConnectionConfiguration
 	{
-		private VpnSDK.Public.Enums.NetworkConnectionType connectionType;
-		public VpnSDK.Public.Enums.NetworkConnectionType ConnectionType          
+		private NetworkConnectionType connectionType;
+		public NetworkConnectionType ConnectionType          
 		{
 			get          
 			{
