@@ -17,7 +17,6 @@ using VpnCommonFramework;
 using VpnCommonFramework.Api;
 using VpnCommonFramework.Api.WhitelabelVpn.Entities;
 using VpnCommonFramework.Network;
-using VpnSDK;
 using VpnSDK.Public;
 using VpnSDK.Public.Entities;
 using VpnSDK.Public.Enums;
@@ -34,7 +33,7 @@ using VpnCommonFramework.Common;
 
 namespace VpnSDK.Whitelabel
 {
-    internal class VpnSDKWhitelabel : VpnSDK.Public.Interfaces.ISDK
+    internal class VpnSDKWhitelabel : ISDK
     {
         private readonly Logger _logger;
 
@@ -54,8 +53,8 @@ namespace VpnSDK.Whitelabel
         private CancellationTokenSource _positionCancellation;
         private IUser _user;
 
-        private SourceList<VpnSDK.Public.Interfaces.ILocation> _locationsList;
-        private IConnectableObservable<VpnSDK.Public.Enums.ConnectionStatus> _connectionStatus;
+        private SourceList<ILocation> _locationsList;
+        private IConnectableObservable<ConnectionStatus> _connectionStatus;
 
         private event Action<PositionInfoEventArgs> PositionInfoChanged;
         private event Action<IUser> AccountInfoChanged;
@@ -112,7 +111,7 @@ namespace VpnSDK.Whitelabel
 
         public SourceList<ILocation> GetLocationsList() => _locationsList;
 
-        internal void SetLocationsList(SourceList<VpnSDK.Public.Interfaces.ILocation> locationsList) => _locationsList = locationsList;
+        internal void SetLocationsList(SourceList<ILocation> locationsList) => _locationsList = locationsList;
 
         public SourceList<ILocation> RegionsList { get; internal set; }
 
@@ -378,7 +377,7 @@ namespace VpnSDK.Whitelabel
 
             if (ipGeoEntity != null)
             {
-                System.Net.IPAddress ip = System.Net.IPAddress.None;
+                IPAddress ip = IPAddress.None;
 
                 IPAddress.TryParse(ipGeoEntity.ip, out ip);
 
