@@ -49,7 +49,7 @@ namespace VpnCommonFramework.Network.Filtering.FFPSharp
             {
                 // Only two native values are produced: Equal writes 0 and every other
                 // FilterMatchType writes 10. A new enum member would therefore also become 10.
-                cFilterCondition.matchType = (FWP_MATCH_TYPE)(matchType == FFPFilter.FilterMatchType.Equal ? 0 : 10);
+                cFilterCondition.matchType = matchType == FFPFilter.FilterMatchType.Equal ? FWP_MATCH_TYPE.FWP_MATCH_EQUAL : FWP_MATCH_TYPE.FWP_MATCH_NOT_EQUAL;
             }
 
             /// <summary>
