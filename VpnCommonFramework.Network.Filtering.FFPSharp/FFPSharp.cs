@@ -368,9 +368,9 @@ namespace VpnCommonFramework.Network.Filtering.FFPSharp
             // instead of a path match. It returns before the file check.
             if (string.IsNullOrEmpty(applicationPath))
             {
-                FWP_CONDITION_VALUE0 conditionValue_ = new FWP_CONDITION_VALUE0();
-                conditionValue_.type = FWP_DATA_TYPE.FWP_EMPTY;
-                Condition.SetConditionValue(conditionValue_);
+                FWP_CONDITION_VALUE0 emptyValue = new FWP_CONDITION_VALUE0();
+                emptyValue.type = FWP_DATA_TYPE.FWP_EMPTY;
+                Condition.SetConditionValue(emptyValue);
                 Condition.SetMatchType(FFPFilter.FilterMatchType.NotEqual);
                 return;
             }
