@@ -205,7 +205,7 @@ namespace VpnCommonFramework.Network.Filtering.FFPSharp
             {
                 // The getter reads the uint8 member whatever the value's type is. An empty weight
                 // was stored with a zero byte, so it reads back as 0.
-                return (byte)Filter.m_filter.weight.Union.uint8;
+                return Filter.m_filter.weight.Union.uint8;
             }
             set
             {
@@ -280,8 +280,7 @@ namespace VpnCommonFramework.Network.Filtering.FFPSharp
             // filter carries a display name.
             if (string.IsNullOrEmpty(filterName))
             {
-                Guid NewGuid = Guid.NewGuid();
-                filterName = string.Format("{0}", NewGuid);
+                filterName = string.Format("{0}", Guid.NewGuid());
             }
 
             Name = filterName;
@@ -312,7 +311,7 @@ namespace VpnCommonFramework.Network.Filtering.FFPSharp
             // The slot address is the base plus the slot size times the current count. For
             // example, with two conditions stored, the new one lands at base + 2 ×
             // SizeOf(FWPM_FILTER_CONDITION0).
-            IntPtr conditionPtr = (IntPtr)((long)Filter.m_filter.filterCondition + (long)(Marshal.SizeOf(typeof(FWPM_FILTER_CONDITION0)) * Filter.m_filter.numFilterConditions));
+            IntPtr conditionPtr = (IntPtr)((long)Filter.m_filter.filterCondition + Marshal.SizeOf(typeof(FWPM_FILTER_CONDITION0)) * Filter.m_filter.numFilterConditions);
             // The struct is copied, including its union pointer. The memory that pointer
             // references still belongs to the condition object, so that object must not be
             // disposed before the filter is added.

@@ -227,7 +227,7 @@ namespace VpnCommonFramework.Network.Filtering.FFPSharp
         public bool InstallEngine()
         {
             // The default 2048 matches the weight that FFPSharp passes.
-            return InstallEngine((ushort)2048);
+            return InstallEngine(2048);
         }
 
         /// <summary>
