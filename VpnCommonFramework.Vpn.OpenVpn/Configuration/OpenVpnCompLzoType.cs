@@ -1,6 +1,6 @@
 using System.ComponentModel;
 
-namespace VpnCommonFramework.Vpn.OpenVpn.src.Configuration
+namespace VpnCommonFramework.Vpn.OpenVpn.Configuration
 {
     /// <summary>
     /// Configure LZO Compression.

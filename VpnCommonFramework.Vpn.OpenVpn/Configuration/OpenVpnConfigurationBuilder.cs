@@ -5,7 +5,6 @@ using System.Net;
 using System.Reflection;
 using System.Text;
 using VpnCommonFramework.Extensions;
-using VpnCommonFramework.Vpn.OpenVpn.src.Configuration;
 
 namespace VpnCommonFramework.Vpn.OpenVpn.Configuration
 {
