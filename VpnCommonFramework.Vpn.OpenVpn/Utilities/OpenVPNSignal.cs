@@ -5,7 +5,7 @@ namespace VpnCommonFramework.Vpn.OpenVpn.Utilities
     /// </summary>
     public static class OpenVpnSignal
     {
-		public const string AUTH_FAIULRE = "auth-failure";
+		public const string AUTH_FAILURE = "auth-failure";
 		public const string CONNECTION_TIMEOUT = "ping-restart";
 		public const string CONNECTION_DEAD = "ping-exit";
 		public const string TLS_ERROR = "tls-error";

@@ -205,7 +205,7 @@ namespace VpnSDK.Whitelabel.BusinessLogic
         {
             switch (reason)
             {
-                case OpenVpnSignal.AUTH_FAIULRE:
+                case OpenVpnSignal.AUTH_FAILURE:
                     return new VpnAuthenticationException("The VPN server refused the credentials.");
                 case OpenVpnSignal.CONNECTION_TIMEOUT:
                     return new VpnTimeoutException("The VPN server stopped answering.");
