@@ -27,7 +27,7 @@ namespace VpnCommonFramework.Vpn.OpenVpn.Configuration
         {
             OpenVpnTlsCipher.TlsDheRsaWithAes256CbcSha,
             OpenVpnTlsCipher.TlsDheDssWithAes256CbcSha,
-            OpenVpnTlsCipher.TlsRasWithAes256CbcSha
+            OpenVpnTlsCipher.TlsRsaWithAes256CbcSha
         };
 
         private OpenVpnScrambleMode _scrambleMode;

@@ -9,6 +9,6 @@ namespace VpnCommonFramework.Vpn.OpenVpn.Configuration
         [Description("TLS-DHE-DSS-WITH-AES-256-CBC-SHA")]
         TlsDheDssWithAes256CbcSha,
         [Description("TLS-RSA-WITH-AES-256-CBC-SHA")]
-        TlsRasWithAes256CbcSha
+        TlsRsaWithAes256CbcSha
     }
 }
