@@ -354,7 +354,7 @@ namespace VpnCommonFramework.Vpn.OpenVpn.Configuration
             sb.AppendLine($"cipher {_server.Cipher}");
 
             // Set allowed TLS encryption protocols/ciphers
-            sb.AppendLine("tls-cipher " + string.Join(":", _tlsCipherAlgorithms.Select(x => x.ToVpnParameterValue()).ToArray()));
+            sb.AppendLine("tls-cipher " + string.Join(":", _tlsCipherAlgorithms.Select(x => x.ToVpnParameterValue())));
 
             // Scramble
             if (_scrambleMode != OpenVpnScrambleMode.None)
