@@ -306,8 +306,8 @@ namespace VpnCommonFramework.Vpn.OpenVpn.Configuration
             // Once reconnected, do not resolve any host names.
             sb.AppendLine("persist-remote-ip");
 
-            // When not given, OpenVPN will confirm that the server being connected has a certificate with IP security options.
-            // A server certificate has its attribute r509v3 set by openVPN to server.
+            // OpenVPN confirms that the server being connected has a server certificate:
+            // one whose X509v3 key usage and extended key usage mark it for TLS server authentication.
             sb.AppendLine("remote-cert-tls server");
 
             // Use SIGTERM instead of SIGUSR1
