@@ -1,6 +1,4 @@
 using System;
-using System.Collections.Generic;
-using VpnCommonFramework.Common;
 
 namespace VpnCommonFramework.Api
 {
@@ -10,12 +8,12 @@ namespace VpnCommonFramework.Api
     public class ApiTimeoutException : ApiException
     {
         /// <summary>
-        /// The casts fix which base overload applies; a timeout gets no reply, so both stay null.
+        /// A timeout gets no reply, so both stay null.
         /// </summary>
-        public ApiTimeoutException(string message) : base(message, (string)null, (List<ApiHeader>)null)
+        public ApiTimeoutException(string message) : base(message, null, null)
         { }
 
-        public ApiTimeoutException(string message, Exception inner) : base(message, inner, (string)null, (List<ApiHeader>)null)
+        public ApiTimeoutException(string message, Exception inner) : base(message, inner, null, null)
         { }
     }
 }
