@@ -34,7 +34,7 @@ namespace VpnCommonFramework.Network
 
     public static List<NetworkInterface>? RemoveLoopbackInterfaces(List<NetworkInterface>? sourceInterfaces)
     {
-      var loopbackInterface = sourceInterfaces?.Where(x=> x.NetworkInterfaceType == global::System.Net.NetworkInformation.NetworkInterfaceType.Loopback).ToList();
+      var loopbackInterface = sourceInterfaces?.Where(x=> x.NetworkInterfaceType == NetworkInterfaceType.Loopback).ToList();
       if (sourceInterfaces is null)
       {
         return null;

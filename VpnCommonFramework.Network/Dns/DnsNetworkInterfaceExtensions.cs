@@ -31,10 +31,10 @@ namespace VpnCommonFramework.Network.Dns
         {
           if (x.OperationalStatus == OperationalStatus.Up)
           {
-            if (x.NetworkInterfaceType == global::System.Net.NetworkInformation.NetworkInterfaceType.Ppp ||
-                x.NetworkInterfaceType == global::System.Net.NetworkInformation.NetworkInterfaceType.Tunnel ||
-                x.NetworkInterfaceType == global::System.Net.NetworkInformation.NetworkInterfaceType.Ethernet ||
-                x.NetworkInterfaceType == global::System.Net.NetworkInformation.NetworkInterfaceType.Wireless80211)
+            if (x.NetworkInterfaceType == NetworkInterfaceType.Ppp ||
+                x.NetworkInterfaceType == NetworkInterfaceType.Tunnel ||
+                x.NetworkInterfaceType == NetworkInterfaceType.Ethernet ||
+                x.NetworkInterfaceType == NetworkInterfaceType.Wireless80211)
             {
               return x.GetIPProperties().UnicastAddresses.Count(z => z.Address.Equals(localAddress)) == 1;
             }
