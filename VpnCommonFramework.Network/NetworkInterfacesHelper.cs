@@ -34,12 +34,12 @@ namespace VpnCommonFramework.Network
 
     public static List<NetworkInterface>? RemoveLoopbackInterfaces(List<NetworkInterface>? sourceInterfaces)
     {
-      var loopbackInterface = sourceInterfaces?.Where(x=> x.NetworkInterfaceType == NetworkInterfaceType.Loopback).ToList();
+      var loopbackInterfaces = sourceInterfaces?.Where(x=> x.NetworkInterfaceType == NetworkInterfaceType.Loopback).ToList();
       if (sourceInterfaces is null)
       {
         return null;
       }
-      return sourceInterfaces.Except(loopbackInterface).ToList();
+      return sourceInterfaces.Except(loopbackInterfaces).ToList();
     }
   }
 }
