@@ -54,7 +54,7 @@ namespace RalraNex
             else
             {
                 Button btn = sender as Button;
-                var textBlock = (TextBlock)btn.Template.FindName("btnText", btn) as TextBlock;
+                var textBlock = (TextBlock)btn.Template.FindName("btnText", btn);
                 // The first "Install" click leaves the count at 1; only clicking the "Retry" label
                 // counts.
                 if (textBlock.Text.Equals("Retry"))
@@ -92,8 +92,8 @@ namespace RalraNex
         /// </summary>
         public async void SetButtonIcon(int option)
         {
-            var border = (Border) btnInstall.Template.FindName("btnBorder", btnInstall) as Border;
-            var textblock = (TextBlock)btnInstall.Template.FindName("btnText", btnInstall) as TextBlock;
+            var border = (Border) btnInstall.Template.FindName("btnBorder", btnInstall);
+            var textblock = (TextBlock)btnInstall.Template.FindName("btnText", btnInstall);
             switch (option)
             {
                 case 1:
@@ -191,10 +191,10 @@ namespace RalraNex
             }
         }
 
-        public void SetProgressText(string message1, string message2)
+        public void SetProgressText(string line1, string line2)
         {
-            text1.Text = message1;
-            text2.Text = message2;
+            progressLine1.Text = line1;
+            progressLine2.Text = line2;
         }
 
     }
