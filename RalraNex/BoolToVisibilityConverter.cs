@@ -9,12 +9,12 @@ namespace RalraNex
     {
         public object Convert(object[] values, Type targetType, object parameter, CultureInfo culture)
         {
-            var lblConnected = !(bool) values[0];
-            var lblConnecting = (bool) values[1];
+            var notConnected = !(bool) values[0];
+            var connecting = (bool) values[1];
 
             // Visible only when the first value is true and the second false; any other pair
             // collapses. Both values must be bools or the casts throw.
-            return lblConnected || lblConnecting ? Visibility.Collapsed : Visibility.Visible;
+            return notConnected || connecting ? Visibility.Collapsed : Visibility.Visible;
         }
 
         public object[] ConvertBack(object value, Type[] targetTypes, object parameter, CultureInfo culture)

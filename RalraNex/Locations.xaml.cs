@@ -30,7 +30,7 @@ namespace RalraNex
         Storyboard sb;
         SDKMonitor sdkMonitor;
         VPNWindow mainvpnwindow;
-        Image targe;
+        Image selectedFlag;
         /// <summary>
         /// Cleared before any programmatic close so Window_Closing shows the main VPN window again.
         /// </summary>
@@ -110,11 +110,11 @@ namespace RalraNex
                 var item = (ListBoxItem)LocationsList.ItemContainerGenerator.ContainerFromIndex(LocationsList.SelectedIndex);
                 ContentPresenter c = FindVisualChild<ContentPresenter>(item);
                 DataTemplate myDataTemplate = c.ContentTemplate;
-                targe = (Image)myDataTemplate.FindName("flagImage", c);
-                targe.Source = new BitmapImage(new Uri("/Assets/spinlocations.png", UriKind.Relative));
+                selectedFlag = (Image)myDataTemplate.FindName("flagImage", c);
+                selectedFlag.Source = new BitmapImage(new Uri("/Assets/spinlocations.png", UriKind.Relative));
                 try
                 {
-                    sb = (Storyboard)targe.FindResource("spin");
+                    sb = (Storyboard)selectedFlag.FindResource("spin");
                     sb.Begin();
                     sb.SetSpeedRatio(75.0);
                 }
@@ -122,10 +122,10 @@ namespace RalraNex
             }
             else
             {
-                // sb and targe are set only by the connecting branch, which must have run first;
+                // sb and selectedFlag are set only by the connecting branch, which must have run first;
                 // ErrorConnected relies on the same.
                 sb.Stop();
-                targe.Source = new BitmapImage(new Uri("/Assets/success.png", UriKind.Relative));
+                selectedFlag.Source = new BitmapImage(new Uri("/Assets/success.png", UriKind.Relative));
                 CloseWindow();
             }
         }
@@ -133,7 +133,7 @@ namespace RalraNex
         public void ErrorConnected()
         {
             sb.Stop();
-            targe.Source = new BitmapImage(new Uri("/Assets/failed.png", UriKind.Relative));
+            selectedFlag.Source = new BitmapImage(new Uri("/Assets/failed.png", UriKind.Relative));
             CloseWindow();
         }
 
@@ -291,9 +291,9 @@ namespace RalraNex
         /// An offset of exactly 0 slides the button below the window (bottom margin -65); any other
         /// offset raises it to 26 over 0.5 s. Each call replaces the running animation.
         /// </summary>
-        private void AnimationButton(double visible)
+        private void AnimationButton(double verticalOffset)
         {
-            if (visible == 0)
+            if (verticalOffset == 0)
             {
                 var animation = new ThicknessAnimation
                 {

@@ -18,8 +18,7 @@ namespace RalraNex
 
         public static LocationsComparer Descending(Func<ILocation, IComparable> expression)
         {
-            var result = new LocationsComparer { new SortExpression<ILocation>(expression, SortDirection.Descending) };
-            return result;
+            return new LocationsComparer { new SortExpression<ILocation>(expression, SortDirection.Descending) };
         }
 
         /// <summary>
