@@ -57,9 +57,9 @@ namespace RalraNex
             scramble.IsEnabled = false;
             scramble.IsChecked = false;
 			
-			line1.Opacity = 0.5;
-            line2.Opacity = 0.5;
-            line3.Opacity = 0.5;
+			scrambleText1.Opacity = 0.5;
+            scrambleText2.Opacity = 0.5;
+            scrambleText3.Opacity = 0.5;
 
 
             if (scramble.IsChecked == true)
@@ -82,12 +82,12 @@ namespace RalraNex
             IKEv2.IsChecked = false;
             UDP.IsChecked = false;
             scramble.IsEnabled = true;
-            line1.Opacity = 0.8;
-            line2.Opacity = 0.8;
-            line3.Opacity = 0.8;
+            scrambleText1.Opacity = 0.8;
+            scrambleText2.Opacity = 0.8;
+            scrambleText3.Opacity = 0.8;
             // The install dialog is modal, so SetProtocol runs after it closes whether or not the
             // driver got installed.
-            VerifyTypeDriver();
+            VerifyTapDriver();
             SaveSettings();
             MixpanelNotification.SendNotification("ProtocolsWindow - TCP"); 
             sdkManager.SetProtocol(2, "tcp");
@@ -99,13 +99,13 @@ namespace RalraNex
         {
             IKEv2.IsChecked = false;
             TCP.IsChecked = false;
-            line1.Opacity = 0.8;
-            line2.Opacity = 0.8;
-            line3.Opacity = 0.8;
+            scrambleText1.Opacity = 0.8;
+            scrambleText2.Opacity = 0.8;
+            scrambleText3.Opacity = 0.8;
             scramble.IsEnabled = true;
             SaveSettings();
             MixpanelNotification.SendNotification("ProtocolsWindow - UDP");
-            VerifyTypeDriver();
+            VerifyTapDriver();
             sdkManager.SetProtocol(2, "udp");
 
         }
@@ -297,7 +297,7 @@ namespace RalraNex
             }
         }
 
-        public void VerifyTypeDriver()
+        public void VerifyTapDriver()
         {
             if (sdkManager.CheckTapDriverInstalled() == false)
             {

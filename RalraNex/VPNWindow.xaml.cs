@@ -844,8 +844,8 @@ namespace RalraNex
             this.sdkObject.SetProtocol(1, null);
             // The first entry is the protocol and the second the OpenVPN transport, empty for
             // IKEv2.
-            string[] commands = { "IKEv2", "", null };
-            api.SaveProtocol(commands);
+            string[] protocolInfo = { "IKEv2", "", null };
+            api.SaveProtocol(protocolInfo);
         }
 
         private void TCPRadioButton_Checked(object sender, RoutedEventArgs e)
@@ -853,26 +853,26 @@ namespace RalraNex
             MixpanelNotification.SendNotification("MainPanel - TCP");
             // Runs before SetProtocol so a missing TAP driver can be installed before OpenVPN is
             // selected.
-            VerifyTypeDriver();
+            VerifyTapDriver();
             this.sdkObject.SetProtocol(2, "tcp");
-            string[] commands = { "OpenVPN", "TCP", null };
-            api.SaveProtocol(commands);
+            string[] protocolInfo = { "OpenVPN", "TCP", null };
+            api.SaveProtocol(protocolInfo);
         }
 
         private void UDPRadioButton_Checked(object sender, RoutedEventArgs e)
         {
             MixpanelNotification.SendNotification("MainPanel - UDP");
-            VerifyTypeDriver();
+            VerifyTapDriver();
             this.sdkObject.SetProtocol(2, "udp");
-            string[] commands = { "OpenVPN", "UDP", null };
-            api.SaveProtocol(commands);
+            string[] protocolInfo = { "OpenVPN", "UDP", null };
+            api.SaveProtocol(protocolInfo);
         }
 
         /// <summary>
         /// ShowDialog blocks until the install dialog closes. The main window is dimmed to half
         /// opacity for that time and then restored.
         /// </summary>
-        public void VerifyTypeDriver()
+        public void VerifyTapDriver()
         {
             if (!this.sdkObject.CheckTapDriverInstalled())
             {
