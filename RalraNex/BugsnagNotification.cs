@@ -13,16 +13,15 @@ namespace RalraNex
         /// </summary>
         public static void SendNotification(string message)
         {
-            string nickname = "";
-            nickname = ConfigurationManager.AppSettings["nickname"].ToString();
+            string nickname = ConfigurationManager.AppSettings["nickname"].ToString();
 
             WPFClient.Config.SetUser(nickname, "", "");
             WPFClient.NotifyAsync(new ApplicationException(message));
         }
 
-        public static string EncodeBase64(string base64String)
+        public static string EncodeBase64(string plainText)
         {
-            var plainTextBytes = Encoding.UTF8.GetBytes(base64String);
+            var plainTextBytes = Encoding.UTF8.GetBytes(plainText);
             return Convert.ToBase64String(plainTextBytes);
         }
     }

@@ -9,7 +9,7 @@ namespace RalraNex
         /// Sets Silent on the browser's inner COM object through a private WPF field. It returns
         /// quietly if that field or object does not exist yet.
         /// </summary>
-        public static void SuppressscriptErrors(this WebBrowser webBrowser, bool hide)
+        public static void SuppressScriptErrors(this WebBrowser webBrowser, bool hide)
         {
             FieldInfo fiComWebBrowser = typeof(WebBrowser).GetField("_axIWebBrowser2", BindingFlags.Instance | BindingFlags.NonPublic);
             if (fiComWebBrowser == null) return;

@@ -301,7 +301,7 @@ using System.Configuration;
     
         VPNWindow mainvpnwindow;
         Locations locationswindow;
-        ProtocolSettings protocolsettginswindow;
+        ProtocolSettings protocolsettingswindow;
         public string _ProtocolsConnectStatus;
         InstallMessage installmessagewindow;
         public NoNetwork nonetworkwindow;
@@ -329,7 +329,7 @@ using System.Configuration;
 
         int NoNetworkTimeOut;
 
-        private bool BugSnugNotified;
+        private bool BugsnagNotified;
 
         public Image flagImage = new Image();
 
@@ -430,7 +430,7 @@ using System.Configuration;
                     {
                         BugsnagNotification.SendNotification("[WLVPNLogin] - " + exception.Message);
                         Console.WriteLine(($"Unable to authenticate. Reason: {exception.Message}"));
-                        Wlvpn_Error w = new Wlvpn_Error((VPNWindow)mainvpnwindow);
+                        Wlvpn_Error w = new Wlvpn_Error(mainvpnwindow);
                         if (exception.Message.Contains("Unable to log"))
                         {
                             // This keeps the text from "The API" to the end. For example, "Unable
@@ -645,9 +645,9 @@ using System.Configuration;
 
                                 // Protocol-window feedback applies only while the main window is
                                 // hidden.
-                                if (protocolsettginswindow != null && !mainvpnwindow.IsVisible)
+                                if (protocolsettingswindow != null && !mainvpnwindow.IsVisible)
                                 {
-                                    protocolsettginswindow.SpinnerAnimation(true);
+                                    protocolsettingswindow.SpinnerAnimation(true);
                                     this.ProtocolsConnectStatus = "";
                                     this.SpinnerProtocols = Visibility.Visible;
                                 }
@@ -700,10 +700,10 @@ using System.Configuration;
                                     }
                                 }
 
-                                if (protocolsettginswindow != null && !mainvpnwindow.IsVisible)
+                                if (protocolsettingswindow != null && !mainvpnwindow.IsVisible)
                                 {
-                                    protocolsettginswindow.SpinnerAnimation(false);
-                                    protocolsettginswindow.goBackMainPanel();
+                                    protocolsettingswindow.SpinnerAnimation(false);
+                                    protocolsettingswindow.goBackMainPanel();
                                     this.SpinnerProtocols = Visibility.Collapsed;
                                     this.ProtocolsConnectStatus = "Connect VPN";
                                 }
@@ -732,10 +732,10 @@ using System.Configuration;
                     {
                         // Only the first connection error of this instance is sent to Bugsnag,
                         // because the flag is never reset.
-                        if (!BugSnugNotified)
+                        if (!BugsnagNotified)
                         {
                             BugsnagNotification.SendNotification("[ConnectToVPN] - " + exception.Message);
-                            BugSnugNotified = true;
+                            BugsnagNotified = true;
                         }
 
                         // A "Disconnect" label means an established tunnel dropped. The monitor
@@ -769,7 +769,7 @@ using System.Configuration;
                                 }
                             }
 
-                            if (protocolsettginswindow != null && protocolsettginswindow.IsVisible)
+                            if (protocolsettingswindow != null && protocolsettingswindow.IsVisible)
                                 {
                                     this.SpinnerProtocols = Visibility.Collapsed;
                                 }
@@ -799,10 +799,10 @@ using System.Configuration;
                 }
                 catch (Exception e)
                 {
-                    if (!BugSnugNotified)
+                    if (!BugsnagNotified)
                     {
                         BugsnagNotification.SendNotification("[ConnectToVPN] - " + e.Message);
-                        BugSnugNotified = true;
+                        BugsnagNotified = true;
                     }
                     ReconnectCounter++;
                     Console.WriteLine("**************************************************** SECONDS WITHOUT NETWORK : " + ReconnectCounter);
@@ -967,7 +967,7 @@ using System.Configuration;
 
         public void getProtocolWindow(ProtocolSettings protocolsettings)
         {
-            protocolsettginswindow = protocolsettings;
+            protocolsettingswindow = protocolsettings;
         }
 
         public void getInstallMessageWindow(InstallMessage installwindow)

@@ -45,7 +45,7 @@ namespace RalraNex
         private void loginbrowser_Navigating(object sender, NavigatingCancelEventArgs e)
         {
             // Script errors are suppressed again on each navigation, before any page of it runs.
-            RemoveJSErrors.SuppressscriptErrors((WebBrowser)sender, true);
+            RemoveJSErrors.SuppressScriptErrors((WebBrowser)sender, true);
             loginbrowser.Visibility = Visibility.Hidden;
             ProgBar.Visibility = Visibility.Visible;
             
@@ -57,15 +57,15 @@ namespace RalraNex
                 // branch below restores the splash or opens another window itself.
                 SignFlag = true;
 
-                string oauthToken = "code=";
-                string accessToken = "&scope=";
+                string codeMarker = "code=";
+                string scopeMarker = "&scope=";
                 // The code is the text between "code=" and "&scope=". For
-                // ".../sso?code=ab12&scope=openid", x+5 starts at "ab12" and y-x-5 gives a length
+                // ".../sso?code=ab12&scope=openid", codeStart+5 starts at "ab12" and scopeStart-codeStart-5 gives a length
                 // of 4. Without both markers, "code=" first (an error or a denial), there is no
                 // code and no response, and the splash is shown again.
-                int x = e.Uri.AbsoluteUri.IndexOf(oauthToken);
-                int y = e.Uri.AbsoluteUri.IndexOf(accessToken);
-                string code = x >= 0 && y > x ? e.Uri.AbsoluteUri.Substring(x + oauthToken.Length, y - x - oauthToken.Length) : null;
+                int codeStart = e.Uri.AbsoluteUri.IndexOf(codeMarker);
+                int scopeStart = e.Uri.AbsoluteUri.IndexOf(scopeMarker);
+                string code = codeStart >= 0 && scopeStart > codeStart ? e.Uri.AbsoluteUri.Substring(codeStart + codeMarker.Length, scopeStart - codeStart - codeMarker.Length) : null;
                 string response = code == null ? null : common.GetTokenJSON(ConfigurationManager.AppSettings["exchangeEndPoint"].ToString(), code);
 
                 // A null or empty token response counts as a failed exchange and returns to the

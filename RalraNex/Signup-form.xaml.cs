@@ -16,7 +16,7 @@ namespace RalraNex
     {
         MainWindow mainssplashwindow;
         APICommon common = new APICommon();
-        bool flag;
+        bool signedUp;
 
         public Signup_form()
         {
@@ -34,7 +34,7 @@ namespace RalraNex
 
         private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
-            if (flag == false)
+            if (signedUp == false)
             {
                 mainssplashwindow.Show();
             }
@@ -53,16 +53,16 @@ namespace RalraNex
         private void signupbrowser_Navigating(object sender, NavigatingCancelEventArgs e)
         {
 
-            RemoveJSErrors.SuppressscriptErrors((WebBrowser)sender, true);
+            RemoveJSErrors.SuppressScriptErrors((WebBrowser)sender, true);
             signupbrowser.Visibility = Visibility.Hidden;
             ProgBar.Visibility = Visibility.Visible;
             if (e.Uri.OriginalString.Contains("http://localhost/sso?"))
             {
-                string oauthToken = "code=";
-                string accessToken = "&scope=";
-                int x = e.Uri.AbsoluteUri.IndexOf(oauthToken);
-                int y = e.Uri.AbsoluteUri.IndexOf(accessToken);
-                string code = x >= 0 && y > x ? e.Uri.AbsoluteUri.Substring(x + oauthToken.Length, y - x - oauthToken.Length) : null;
+                string codeMarker = "code=";
+                string scopeMarker = "&scope=";
+                int codeStart = e.Uri.AbsoluteUri.IndexOf(codeMarker);
+                int scopeStart = e.Uri.AbsoluteUri.IndexOf(scopeMarker);
+                string code = codeStart >= 0 && scopeStart > codeStart ? e.Uri.AbsoluteUri.Substring(codeStart + codeMarker.Length, scopeStart - codeStart - codeMarker.Length) : null;
                 string response = code == null ? null : common.GetTokenJSON(ConfigurationManager.AppSettings["exchangeEndPoint"].ToString(), code);
 
                 // Both events are sent whether or not the exchange returned a token.
@@ -73,7 +73,7 @@ namespace RalraNex
                 {
                     // Set only on a successful exchange; otherwise Window_Closing shows the splash
                     // again. On success, closing the message window opens the VPN window.
-                    flag = true;
+                    signedUp = true;
                     SubscriptionMessage message = new SubscriptionMessage();
                     message.WindowState = System.Windows.WindowState.Normal;
                     message.WindowStartupLocation = System.Windows.WindowStartupLocation.CenterScreen;
