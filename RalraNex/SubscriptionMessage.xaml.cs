@@ -32,7 +32,7 @@ namespace RalraNex
         /// <summary>
         /// The layout is chosen by matching phrases in the text, and the first match wins. Callers'
         /// wording must keep "You're almost there", "Marketplace" with "expired", "iTunes" or
-        /// "Google Play". Any other text keeps the default marketplace renewal line in message2.
+        /// "Google Play". Any other text keeps the default marketplace renewal line in renewalMessage.
         /// </summary>
         public void setMessage(string text)
         {
@@ -51,30 +51,30 @@ namespace RalraNex
                 if (text.Contains("Marketplace") && text.Contains("expired"))
                 {
                     message.Margin = new Thickness(0, 2, -42, 0);
-                    message2.Margin = new Thickness(95, 0, 0, 2);
+                    renewalMessage.Margin = new Thickness(95, 0, 0, 2);
                 }
 
                 else
                     if (text.Contains("iTunes"))
                     {
                         message.Margin = new Thickness(0, 2, -170, 0);
-                        message2.Margin = new Thickness(10, 0, 49, 2);
+                        renewalMessage.Margin = new Thickness(10, 0, 49, 2);
                         message3.Margin = new Thickness(0, 2, 0, 0);
-                        message2.Inlines.Clear();
-                        message2.Inlines.Add("Please go to iTunes to renew your subscription.");
-                        message2.HorizontalAlignment = HorizontalAlignment.Center;
-                        message2.VerticalAlignment = VerticalAlignment.Center;
+                        renewalMessage.Inlines.Clear();
+                        renewalMessage.Inlines.Add("Please go to iTunes to renew your subscription.");
+                        renewalMessage.HorizontalAlignment = HorizontalAlignment.Center;
+                        renewalMessage.VerticalAlignment = VerticalAlignment.Center;
                     }
                     else
                         if (text.Contains("Google Play"))
                         {
                             message.Margin = new Thickness(0, 2, -170, 0);
-                            message2.Margin = new Thickness(15,0, 0, 2);
+                            renewalMessage.Margin = new Thickness(15,0, 0, 2);
                             message3.Margin = new Thickness(25, 2, 0, 0);
-                            message2.Inlines.Clear();
-                            message2.Inlines.Add("Please go to Google Play to renew your subscription.");
-                            message2.HorizontalAlignment = HorizontalAlignment.Center;
-                            message2.VerticalAlignment = VerticalAlignment.Center;
+                            renewalMessage.Inlines.Clear();
+                            renewalMessage.Inlines.Add("Please go to Google Play to renew your subscription.");
+                            renewalMessage.HorizontalAlignment = HorizontalAlignment.Center;
+                            renewalMessage.VerticalAlignment = VerticalAlignment.Center;
                         }
         }
 
