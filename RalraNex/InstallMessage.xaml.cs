@@ -48,7 +48,7 @@ namespace RalraNex
             // with Process.Start and closes instead of installing again.
             if(RetryCount >= 2)
             { 
-                System.Diagnostics.Process.Start(ConfigurationManager.AppSettings["CustomerSupport"].ToString());
+                Process.Start(ConfigurationManager.AppSettings["CustomerSupport"].ToString());
                 Close();
             }
             else

@@ -23,7 +23,7 @@ namespace RalraNex
         /// </summary>
         private bool close = false;
         bool signOut = false;
-        System.Windows.Controls.ContextMenu contextmenu = new System.Windows.Controls.ContextMenu();
+        ContextMenu contextmenu = new ContextMenu();
         TaskbarIcon taskbaricon = new TaskbarIcon();
         MenuItem QuitOption = new MenuItem();
 
@@ -48,7 +48,7 @@ namespace RalraNex
         {
             close = true;
             taskbaricon.Dispose();
-            vpnmainwindow.HideShowTrayIcon(System.Windows.Visibility.Visible);
+            vpnmainwindow.HideShowTrayIcon(Visibility.Visible);
             vpnmainwindow.Show();
             this.Close();
         }
@@ -65,7 +65,7 @@ namespace RalraNex
             QuitOption.Click += (QuitOption_Click);
             contextmenu.Items.Add(QuitOption);
             taskbaricon.ContextMenu = contextmenu;
-            taskbaricon.TrayLeftMouseDown += new System.Windows.RoutedEventHandler(Taskbaricon_TrayLeftMouseDown);
+            taskbaricon.TrayLeftMouseDown += new RoutedEventHandler(Taskbaricon_TrayLeftMouseDown);
 
         }
 
@@ -122,7 +122,7 @@ namespace RalraNex
         {
             try
             {
-                System.Windows.Application.Current.Shutdown();
+                Application.Current.Shutdown();
             }
             catch (Exception d)
             {

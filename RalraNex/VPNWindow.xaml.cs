@@ -158,13 +158,13 @@ namespace RalraNex
                     if (selectedInterface.NetworkInterfaceType == System.Net.NetworkInformation.NetworkInterfaceType.Ethernet)
                     {
                         NetworkType.Text = "Ethernet";
-                        networkethernet.Visibility = System.Windows.Visibility.Visible;
+                        networkethernet.Visibility = Visibility.Visible;
                         networkType = 2;
                     }
                     else if (selectedInterface.NetworkInterfaceType == System.Net.NetworkInformation.NetworkInterfaceType.Wireless80211)
                     {
                         NetworkType.Text = "Wi-Fi";
-                        networkwifi.Visibility = System.Windows.Visibility.Visible;
+                        networkwifi.Visibility = Visibility.Visible;
                         networkType = 1;
                     }
                 }
@@ -264,7 +264,7 @@ namespace RalraNex
         /// <summary>
         /// Any networkType other than 1, including 0, toggles the Ethernet icon.
         /// </summary>
-        public void NetworkInfoShow(System.Windows.Visibility status)
+        public void NetworkInfoShow(Visibility status)
         {
             NetworkType.Visibility = status;
             NetworkDescription.Visibility = status;
@@ -360,7 +360,7 @@ namespace RalraNex
         {
             if (connected)
             {
-                NetworkInfoShow(System.Windows.Visibility.Collapsed);
+                NetworkInfoShow(Visibility.Collapsed);
 
                 ThicknessAnimation animationGray = new ThicknessAnimation
                 {                    
@@ -407,7 +407,7 @@ namespace RalraNex
             }
             else
             {
-                NetworkInfoShow(System.Windows.Visibility.Visible);
+                NetworkInfoShow(Visibility.Visible);
 
                 ThicknessAnimation animationGray = new ThicknessAnimation
                 {
@@ -703,11 +703,11 @@ namespace RalraNex
         private void OpenBrowserLinks(int link)
         {
             if (link == 1)
-                System.Diagnostics.Process.Start(ConfigurationManager.AppSettings["Tos"].ToString());
+                Process.Start(ConfigurationManager.AppSettings["Tos"].ToString());
             else if(link == 2)
-                System.Diagnostics.Process.Start(ConfigurationManager.AppSettings["PrivacyPolicy"].ToString());
+                Process.Start(ConfigurationManager.AppSettings["PrivacyPolicy"].ToString());
             else if (link == 3)
-                System.Diagnostics.Process.Start(ConfigurationManager.AppSettings["CustomerSupport"].ToString());
+                Process.Start(ConfigurationManager.AppSettings["CustomerSupport"].ToString());
         }       
 
 
@@ -719,7 +719,7 @@ namespace RalraNex
         {
             try
             {
-                System.Configuration.Configuration configFile = System.Configuration.ConfigurationManager.OpenExeConfiguration(System.Configuration.ConfigurationUserLevel.None);
+                Configuration configFile = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
                 configFile.AppSettings.Settings["protocolPanel"].Value = option.ToString();
                 configFile.Save(ConfigurationSaveMode.Modified);
                 // Without the refresh, later AppSettings reads would keep returning the cached
