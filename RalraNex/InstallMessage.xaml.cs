@@ -29,7 +29,7 @@ namespace RalraNex
         {
             // Registration waits for Loaded so the window and its templated button already exist
             // when the monitor uses it.
-            sdkManager.getInstallMessageWindow(this);
+            sdkManager.setInstallMessageWindow(this);
         }
 
         /// <summary>

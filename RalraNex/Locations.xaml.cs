@@ -42,14 +42,14 @@ namespace RalraNex
             InitializeComponent();
             sdkMonitor = sdk;
             LocationsList.ItemsSource = sdkMonitor.Destinations;
-            setSelectecLocationTop();
+            setSelectedLocationTop();
             // Sets the watermark; the TextChanged this raises treats the watermark as empty and
             // keeps the full list.
-            SearchForgroundSet(false);
-            sdkMonitor.getLocationsWindow(this);
+            SearchForegroundSet(false);
+            sdkMonitor.setLocationsWindow(this);
         }
 
-        public void setSelectecLocationTop()
+        public void setSelectedLocationTop()
         {
             // "Best Available" has no city, so only the country is shown; otherwise it reads
             // "country: city".
@@ -215,7 +215,7 @@ namespace RalraNex
             CloseWindow();
         }
 
-        public void getMainVPNWindow(VPNWindow main)
+        public void setMainVPNWindow(VPNWindow main)
         {
             mainvpnwindow = main;
         }
@@ -231,7 +231,7 @@ namespace RalraNex
             if (string.IsNullOrEmpty(txtSearch.Text))
             {
                 mixpanelcontrol = false;
-                SearchForgroundSet(false);
+                SearchForegroundSet(false);
             }
         }
 
@@ -242,7 +242,7 @@ namespace RalraNex
             if (txtSearch.Text.Equals(searchwatermark))
             {
                 mixpanelcontrol = true;
-                SearchForgroundSet(true);
+                SearchForegroundSet(true);
             }
         }
 
@@ -273,7 +273,7 @@ namespace RalraNex
             }
         }
 
-        private void SearchForgroundSet(bool searching)
+        private void SearchForegroundSet(bool searching)
         {
             if (!searching)
             {

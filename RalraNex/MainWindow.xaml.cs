@@ -36,14 +36,14 @@ namespace RalraNex
         private void SignIn_Click(object sender, RoutedEventArgs e)
         {
             Signin_form signin = new Signin_form();
-            signin.getSplashWindow(this);
+            signin.setSplashWindow(this);
             OpenForm(signin);
         }
 
         private void SignUp_Click(object sender, RoutedEventArgs e)
         {
             Signup_form signup = new Signup_form();
-            signup.getSplashWindow(this);
+            signup.setSplashWindow(this);
             OpenForm(signup);
         }
 

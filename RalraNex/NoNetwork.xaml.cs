@@ -154,7 +154,7 @@ namespace RalraNex
         }
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
-            sdkManager.getNoNetworkWindow(this);
+            sdkManager.setNoNetworkWindow(this);
         }
 
         /// <summary>

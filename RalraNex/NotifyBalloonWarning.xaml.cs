@@ -19,7 +19,7 @@ namespace RalraNex
         /// Stores the main window for this balloon. It is set after construction, not through the
         /// constructor.
         /// </summary>
-        public void getMainWindow(VPNWindow main)
+        public void setMainWindow(VPNWindow main)
         {
             mainvpnwindow = main;
         }

@@ -29,8 +29,8 @@ namespace RalraNex
         RotateTransform rt = new RotateTransform();
 
         /// <summary>
-        /// sdkManager is still null here. Window_Loaded sets DataContext again, so getSDKManager
-        /// and getMainPanel must be called before the window is shown.
+        /// sdkManager is still null here. Window_Loaded sets DataContext again, so setSDKManager
+        /// and setMainPanel must be called before the window is shown.
         /// </summary>
         public ProtocolSettings()
         {
@@ -38,12 +38,12 @@ namespace RalraNex
             DataContext = sdkManager;
         }
 
-        public void getSDKManager(SDKMonitor sdk)
+        public void setSDKManager(SDKMonitor sdk)
         {
             sdkManager = sdk;
         }
 
-        public void getMainPanel(VPNWindow mainvpn)
+        public void setMainPanel(VPNWindow mainvpn)
         {
             mainvpnwindow = mainvpn;
         }
@@ -251,7 +251,7 @@ namespace RalraNex
             {
                 if (sdkManager.CheckTapDriverInstalled() == true)
                 {
-                    sdkManager.getProtocolWindow(this);
+                    sdkManager.setProtocolWindow(this);
                     MixpanelNotification.SendConnectNotification("ProtocolsWindow - Connect");
                     sdkManager.ConnectToVPN(sdkManager.locationName);
                 }
@@ -267,7 +267,7 @@ namespace RalraNex
             }
             else
             {
-                sdkManager.getProtocolWindow(this);
+                sdkManager.setProtocolWindow(this);
                 MixpanelNotification.SendConnectNotification("ConnectProtocols");
                 sdkManager.ConnectToVPN(sdkManager.locationName);
             }

@@ -576,7 +576,7 @@ using System.Configuration;
         }
 
         /// <summary>
-        /// Requires getMainVPN to have been called, since mainvpnwindow is used unconditionally.
+        /// Requires setMainVPN to have been called, since mainvpnwindow is used unconditionally.
         /// </summary>
         public void ConnectToVPN(ILocation location)
             {
@@ -955,33 +955,33 @@ using System.Configuration;
 
         //POP WINDOWS
 
-        public void getMainVPN(VPNWindow main)
+        public void setMainVPN(VPNWindow main)
         {
             mainvpnwindow = main;
         }
 
-        public void getLocationsWindow(Locations locWindow)
+        public void setLocationsWindow(Locations locWindow)
         {
             locationswindow = locWindow;
         }
 
-        public void getProtocolWindow(ProtocolSettings protocolsettings)
+        public void setProtocolWindow(ProtocolSettings protocolsettings)
         {
             protocolsettingswindow = protocolsettings;
         }
 
-        public void getInstallMessageWindow(InstallMessage installwindow)
+        public void setInstallMessageWindow(InstallMessage installwindow)
         {
             installmessagewindow = installwindow;
         }
 
-        public void getNoNetworkWindow(NoNetwork nonetwork)
+        public void setNoNetworkWindow(NoNetwork nonetwork)
         {
             nonetworkwindow = nonetwork;
         }
 
         /// <summary>
-        /// Requires getInstallMessageWindow to have been called. The icon is set to 1 before the
+        /// Requires setInstallMessageWindow to have been called. The icon is set to 1 before the
         /// install starts, 2 on a true result and 3 on a false result.
         /// </summary>
         public void InstallTapDriver()

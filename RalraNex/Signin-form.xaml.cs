@@ -104,7 +104,7 @@ namespace RalraNex
                                 SubscriptionMessage message = new SubscriptionMessage();
                                 message.WindowState = System.Windows.WindowState.Normal;
                                 message.WindowStartupLocation = System.Windows.WindowStartupLocation.CenterScreen;
-                                message.getMainWindow(mainssplashwindow);
+                                message.setMainWindow(mainssplashwindow);
                                 message.setMessage("Your current " + getSubscriptionEnvironment() + " subscription for RalraNex is expired.");
                                 e.Cancel = true;
                                 message.Show();
@@ -115,7 +115,7 @@ namespace RalraNex
                                     SubscriptionMessage message = new SubscriptionMessage();
                                     message.WindowState = System.Windows.WindowState.Normal;
                                     message.WindowStartupLocation = System.Windows.WindowStartupLocation.CenterScreen;
-                                    message.getMainWindow(mainssplashwindow);
+                                    message.setMainWindow(mainssplashwindow);
                                     message.setMessage("Your account does not have a subscription for RalraNex.");
                                     e.Cancel = true;
                                     message.Show();
@@ -127,8 +127,8 @@ namespace RalraNex
                             // Only a valid subscription opens the VPN window directly, with the
                             // tray icon hidden.
                             VPNWindow window = new VPNWindow();
-                            window.getSDKObject(SDK);
-                            window.getMainSplashWindow(mainssplashwindow);
+                            window.setSDKObject(SDK);
+                            window.setMainSplashWindow(mainssplashwindow);
                             mainssplashwindow.taskbaricon.Visibility = Visibility.Hidden;
                             window.Show();
 
@@ -201,7 +201,7 @@ namespace RalraNex
         /// Must be called before the window loads, because the handlers use the splash without a
         /// null check.
         /// </summary>
-        public void getSplashWindow(MainWindow mainsplash)
+        public void setSplashWindow(MainWindow mainsplash)
         {
             mainssplashwindow = mainsplash;
         }

@@ -27,7 +27,7 @@ namespace RalraNex
         /// <summary>
         /// Must be set before the window closes, because Window_Closing calls Show on it.
         /// </summary>
-        public void getSplashWindow(MainWindow splash)
+        public void setSplashWindow(MainWindow splash)
         {
             mainssplashwindow = splash;
         }
@@ -77,7 +77,7 @@ namespace RalraNex
                     SubscriptionMessage message = new SubscriptionMessage();
                     message.WindowState = System.Windows.WindowState.Normal;
                     message.WindowStartupLocation = System.Windows.WindowStartupLocation.CenterScreen;
-                    message.getMainWindow(mainssplashwindow);
+                    message.setMainWindow(mainssplashwindow);
                     message.setMessage("You're almost there!");
                     message.Show();
                 }

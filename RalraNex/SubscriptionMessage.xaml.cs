@@ -81,7 +81,7 @@ namespace RalraNex
         /// <summary>
         /// Must be set before the window closes, because it is handed to the VPN window.
         /// </summary>
-        public void getMainWindow(MainWindow main)
+        public void setMainWindow(MainWindow main)
         {
             mainsplashwindow = main;
         }
@@ -102,8 +102,8 @@ namespace RalraNex
         {
             SDKMonitor SDK = new SDKMonitor();
             VPNWindow window = new VPNWindow();
-            window.getSDKObject(SDK);
-            window.getMainSplashWindow(mainsplashwindow);
+            window.setSDKObject(SDK);
+            window.setMainSplashWindow(mainsplashwindow);
             window.Show();
         }
     }

@@ -19,12 +19,12 @@ namespace RalraNex
     public partial class VPNWindow : Window
     {
         /// <summary>
-        /// Set through getSDKObject, which must run before the window loads: Window_Loaded and
+        /// Set through setSDKObject, which must run before the window loads: Window_Loaded and
         /// every connect, disconnect and protocol handler use it without a null check.
         /// </summary>
         public SDKMonitor sdkObject { get; private set; }
         /// <summary>
-        /// Set through getMainSplashWindow before the window loads; Window_Loaded and the sign-out
+        /// Set through setMainSplashWindow before the window loads; Window_Loaded and the sign-out
         /// branch of Window_Closing use it.
         /// </summary>
         MainWindow mainsplashwindow;
@@ -201,7 +201,7 @@ namespace RalraNex
         /// </summary>
         private async void Window_Loaded(object sender, RoutedEventArgs e)
         {   
-            sdkObject.getMainVPN(this);
+            sdkObject.setMainVPN(this);
             SetNetworkInfo();
             DataContext = this.sdkObject;
             ActivateRadioButtons();
@@ -215,12 +215,12 @@ namespace RalraNex
 
         }
 
-        public void getMainSplashWindow(MainWindow mw)
+        public void setMainSplashWindow(MainWindow mw)
         {
             mainsplashwindow = mw;
         }
 
-        public void getSDKObject(SDKMonitor sdk)
+        public void setSDKObject(SDKMonitor sdk)
         {
             sdkObject = sdk;
             Location.DataContext = sdkObject;
@@ -317,7 +317,7 @@ namespace RalraNex
         private void Button_Click(object sender, RoutedEventArgs e)
         {
             Locations locations = new Locations(sdkObject);
-            locations.getMainVPNWindow(this);
+            locations.setMainVPNWindow(this);
             locations.Show();
             Hide();
         }
@@ -884,14 +884,14 @@ namespace RalraNex
         }
 
         /// <summary>
-        /// Hides this window; ProtocolSettings receives it through getMainPanel.
+        /// Hides this window; ProtocolSettings receives it through setMainPanel.
         /// </summary>
         private void ShowDetailProtocolWindow(object sender, RoutedEventArgs e)
         {
             MixpanelNotification.SendNotification("Protocol detailed window view");
             ProtocolSettings ps = new ProtocolSettings();
-            ps.getSDKManager(sdkObject);
-            ps.getMainPanel(this);
+            ps.setSDKManager(sdkObject);
+            ps.setMainPanel(this);
             ps.Show();
             this.Hide();
         }
