@@ -19,7 +19,7 @@ namespace RalraNex
     /// </summary>
     public partial class Signin_form : Window
     {
-        private MainWindow mainssplashwindow;
+        private MainWindow mainsplashwindow;
         APICommon common = new APICommon();
         private bool SignFlag;
         public Signin_form()
@@ -87,9 +87,9 @@ namespace RalraNex
                         {
                             MessageBox.Show("There was an error getting the subscription information", "RalraNex");
 
-                            mainssplashwindow.ishidden = false;
-                            mainssplashwindow.taskbaricon.Visibility = Visibility.Visible;
-                            mainssplashwindow.Show();
+                            mainsplashwindow.ishidden = false;
+                            mainsplashwindow.taskbaricon.Visibility = Visibility.Visible;
+                            mainsplashwindow.Show();
 
                             e.Cancel = true;
                         }
@@ -104,7 +104,7 @@ namespace RalraNex
                                 SubscriptionMessage message = new SubscriptionMessage();
                                 message.WindowState = System.Windows.WindowState.Normal;
                                 message.WindowStartupLocation = System.Windows.WindowStartupLocation.CenterScreen;
-                                message.setMainWindow(mainssplashwindow);
+                                message.setMainWindow(mainsplashwindow);
                                 message.setMessage("Your current " + getSubscriptionEnvironment() + " subscription for RalraNex is expired.");
                                 e.Cancel = true;
                                 message.Show();
@@ -115,7 +115,7 @@ namespace RalraNex
                                     SubscriptionMessage message = new SubscriptionMessage();
                                     message.WindowState = System.Windows.WindowState.Normal;
                                     message.WindowStartupLocation = System.Windows.WindowStartupLocation.CenterScreen;
-                                    message.setMainWindow(mainssplashwindow);
+                                    message.setMainWindow(mainsplashwindow);
                                     message.setMessage("Your account does not have a subscription for RalraNex.");
                                     e.Cancel = true;
                                     message.Show();
@@ -128,8 +128,8 @@ namespace RalraNex
                             // tray icon hidden.
                             VPNWindow window = new VPNWindow();
                             window.setSDKObject(SDK);
-                            window.setMainSplashWindow(mainssplashwindow);
-                            mainssplashwindow.taskbaricon.Visibility = Visibility.Hidden;
+                            window.setMainSplashWindow(mainsplashwindow);
+                            mainsplashwindow.taskbaricon.Visibility = Visibility.Hidden;
                             window.Show();
 
                             e.Cancel = true;
@@ -141,17 +141,17 @@ namespace RalraNex
                     {
                         BugsnagNotification.SendNotification("[Sign in] - Unable to get subscription status");
                         MessageBox.Show("Unable to get subscription status.");
-                        mainssplashwindow.ishidden = false;
-                        mainssplashwindow.taskbaricon.Visibility = Visibility.Visible;
-                        mainssplashwindow.Show();
+                        mainsplashwindow.ishidden = false;
+                        mainsplashwindow.taskbaricon.Visibility = Visibility.Visible;
+                        mainsplashwindow.Show();
                         e.Cancel = true;
                     }
                 }
                 else
                 {
-                    mainssplashwindow.Show();
-                    mainssplashwindow.ishidden = false;
-                    mainssplashwindow.taskbaricon.Visibility = Visibility.Visible;
+                    mainsplashwindow.Show();
+                    mainsplashwindow.ishidden = false;
+                    mainsplashwindow.taskbaricon.Visibility = Visibility.Visible;
                     e.Cancel = true;
                 }
                 Close();
@@ -203,7 +203,7 @@ namespace RalraNex
         /// </summary>
         public void setSplashWindow(MainWindow mainsplash)
         {
-            mainssplashwindow = mainsplash;
+            mainsplashwindow = mainsplash;
         }
 
         /// <summary>
@@ -214,9 +214,9 @@ namespace RalraNex
         {
             if (SignFlag == false)
             {
-                mainssplashwindow.ishidden = false;
-                mainssplashwindow.taskbaricon.Visibility = Visibility.Visible;
-                mainssplashwindow.Show();
+                mainsplashwindow.ishidden = false;
+                mainsplashwindow.taskbaricon.Visibility = Visibility.Visible;
+                mainsplashwindow.Show();
             }
         }
     }

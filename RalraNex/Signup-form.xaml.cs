@@ -14,7 +14,7 @@ namespace RalraNex
     /// </summary>
     public partial class Signup_form : Window
     {
-        MainWindow mainssplashwindow;
+        MainWindow mainsplashwindow;
         APICommon common = new APICommon();
         bool signedUp;
 
@@ -29,14 +29,14 @@ namespace RalraNex
         /// </summary>
         public void setSplashWindow(MainWindow splash)
         {
-            mainssplashwindow = splash;
+            mainsplashwindow = splash;
         }
 
         private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
             if (signedUp == false)
             {
-                mainssplashwindow.Show();
+                mainsplashwindow.Show();
             }
         }
 
@@ -77,7 +77,7 @@ namespace RalraNex
                     SubscriptionMessage message = new SubscriptionMessage();
                     message.WindowState = System.Windows.WindowState.Normal;
                     message.WindowStartupLocation = System.Windows.WindowStartupLocation.CenterScreen;
-                    message.setMainWindow(mainssplashwindow);
+                    message.setMainWindow(mainsplashwindow);
                     message.setMessage("You're almost there!");
                     message.Show();
                 }

@@ -460,14 +460,14 @@ namespace RalraNex
         /// </summary>
         public void AnimationText(bool connected)
         {
-            double opactityVal = 0.1;
+            double opacityVal = 0.1;
 
             if (connected)
             {
                 DoubleAnimation ipaddress = new DoubleAnimation
                 {
                     Duration = TimeSpan.FromSeconds(1.8),
-                    From = opactityVal,
+                    From = opacityVal,
                     EasingFunction = new QuarticEase()
                 };
                 vpnIPAddress.BeginAnimation(OpacityProperty, ipaddress);
@@ -475,7 +475,7 @@ namespace RalraNex
                 DoubleAnimation ipvalue = new DoubleAnimation
                 {
                     Duration = TimeSpan.FromSeconds(1.8),
-                    From = opactityVal,
+                    From = opacityVal,
                     EasingFunction = new QuarticEase()
                 };
                 vpnIPValue.BeginAnimation(OpacityProperty, ipvalue);
@@ -483,7 +483,7 @@ namespace RalraNex
                 DoubleAnimation timeElapse = new DoubleAnimation
                 {
                     Duration = TimeSpan.FromSeconds(1.8),
-                    From = opactityVal,
+                    From = opacityVal,
                     EasingFunction = new QuarticEase()
                 };
                 vpnTimeElapse.BeginAnimation(OpacityProperty, timeElapse);
@@ -491,7 +491,7 @@ namespace RalraNex
                 DoubleAnimation getTimeElapse = new DoubleAnimation
                 {
                     Duration = TimeSpan.FromSeconds(1.8),
-                    From = opactityVal,
+                    From = opacityVal,
                     EasingFunction = new QuarticEase()
                 };
                 vpnTimeValue.BeginAnimation(OpacityProperty, getTimeElapse);
@@ -499,7 +499,7 @@ namespace RalraNex
                 DoubleAnimation protocol = new DoubleAnimation
                 {
                     Duration = TimeSpan.FromSeconds(1.8),
-                    From = opactityVal,
+                    From = opacityVal,
                     EasingFunction = new QuarticEase()
                 };
                 vpnProtocol.BeginAnimation(OpacityProperty, protocol);
@@ -507,7 +507,7 @@ namespace RalraNex
                 DoubleAnimation protocolvalue = new DoubleAnimation
                 {
                     Duration = TimeSpan.FromSeconds(1.8),
-                    From = opactityVal,
+                    From = opacityVal,
                     EasingFunction = new QuarticEase()
                 };
                 vpnProtocolValue.BeginAnimation(OpacityProperty, protocolvalue);                
@@ -518,7 +518,7 @@ namespace RalraNex
                 DoubleAnimation ipaddress = new DoubleAnimation
                 {
                     Duration = TimeSpan.FromSeconds(0.5),
-                    To = opactityVal,
+                    To = opacityVal,
                     EasingFunction = new QuarticEase()
                 };
                 vpnIPAddress.BeginAnimation(OpacityProperty, ipaddress);
@@ -526,7 +526,7 @@ namespace RalraNex
                 DoubleAnimation ipvalue = new DoubleAnimation
                 {
                     Duration = TimeSpan.FromSeconds(0.5),
-                    To = opactityVal,
+                    To = opacityVal,
                     EasingFunction = new QuarticEase()
                 };
                 vpnIPValue.BeginAnimation(OpacityProperty, ipvalue);
@@ -534,7 +534,7 @@ namespace RalraNex
                 DoubleAnimation timeElapse = new DoubleAnimation
                 {
                     Duration = TimeSpan.FromSeconds(0.5),
-                    To = opactityVal,
+                    To = opacityVal,
                     EasingFunction = new QuarticEase()
                 };
                 vpnTimeElapse.BeginAnimation(OpacityProperty, timeElapse);
@@ -542,7 +542,7 @@ namespace RalraNex
                 DoubleAnimation getTimeElapse = new DoubleAnimation
                 {
                     Duration = TimeSpan.FromSeconds(0.5),
-                    To = opactityVal,
+                    To = opacityVal,
                     EasingFunction = new QuarticEase()
                 };
                 vpnTimeValue.BeginAnimation(OpacityProperty, getTimeElapse);
@@ -551,7 +551,7 @@ namespace RalraNex
                 DoubleAnimation protocol = new DoubleAnimation
                 {
                     Duration = TimeSpan.FromSeconds(0.5),
-                    To = opactityVal,
+                    To = opacityVal,
                     EasingFunction = new QuarticEase()
                 };
                 vpnProtocol.BeginAnimation(OpacityProperty, protocol);
@@ -560,7 +560,7 @@ namespace RalraNex
                 DoubleAnimation protocolvalue = new DoubleAnimation
                 {
                     Duration = TimeSpan.FromSeconds(0.5),
-                    To = opactityVal,
+                    To = opacityVal,
                     EasingFunction = new QuarticEase()
                 };
                 vpnProtocolValue.BeginAnimation(OpacityProperty, protocolvalue);                
