@@ -9,7 +9,6 @@
  * stay alive until the filter is added to the engine.
  */
 using System;
-using System.Linq;
 using System.Runtime.InteropServices;
 using System.Net;
 using System.Net.NetworkInformation;

@@ -399,11 +399,11 @@ namespace VpnCommonFramework.Network.Filtering.FFPSharp
                     // row, with any padding between them.
                     int dwTotalSize = Marshal.SizeOf(typeof(MIB_IF_TABLE2));
                     int dwRowSize = Marshal.SizeOf(typeof(MIB_IF_ROW2));
-                    int dwPaddingSize = dwTotalSize - dwRowSize;
+                    int dwFirstRowOffset = dwTotalSize - dwRowSize;
 
                     List<MIB_IF_ROW2> rowList = new List<MIB_IF_ROW2>();
 
-                    IntPtr pTableCurrent = pTable + dwPaddingSize;
+                    IntPtr pTableCurrent = pTable + dwFirstRowOffset;
                     // Rows are read by stepping dwRowSize bytes NumEntries times. For example,
                     // three entries are read at offset, offset + row and offset + 2 × row.
                     for (int i = 0; i < table.NumEntries; i += 1)

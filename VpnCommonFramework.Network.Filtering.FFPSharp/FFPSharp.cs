@@ -5,7 +5,6 @@
  * the session, and it does so under a lock, so only the first Dispose does the work.
  */
 using System;
-using System.Net.NetworkInformation;
 
 namespace VpnCommonFramework.Network.Filtering.FFPSharp
 {
