@@ -1,4 +1,6 @@
+using Microsoft.Win32;
 using System;
+using System.Diagnostics;
 using System.Linq;
 using System.Management;
 using System.Net;
@@ -130,13 +132,13 @@ namespace VpnCommonFramework.Network.Dns
       if (dnsAddresses == null ||
           dnsAddresses.Length == 0)
       {
-        using global::System.Diagnostics.Process process = new ();
-        global::System.Diagnostics.ProcessStartInfo startInfo = new (@"netsh.exe")
+        using Process process = new ();
+        ProcessStartInfo startInfo = new (@"netsh.exe")
         {
           Arguments = $"interface ipv4 set dns name=\"{interfaceName}\" dhcp",
           CreateNoWindow = true,
           WorkingDirectory = Environment.GetFolderPath(Environment.SpecialFolder.System),
-          WindowStyle = global::System.Diagnostics.ProcessWindowStyle.Hidden
+          WindowStyle = ProcessWindowStyle.Hidden
         };
         process.StartInfo = startInfo;
         process.Start();
@@ -146,8 +148,8 @@ namespace VpnCommonFramework.Network.Dns
       {
         foreach (IPAddress dnsAddress in dnsAddresses)
         {
-          using global::System.Diagnostics.Process process = new ();
-          global::System.Diagnostics.ProcessStartInfo startInfo = new ()
+          using Process process = new ();
+          ProcessStartInfo startInfo = new ()
           {
             FileName = @"netsh.exe",
             // The first address replaces the list; the others are added after it.
@@ -156,7 +158,7 @@ namespace VpnCommonFramework.Network.Dns
               : $"interface ipv4 add dns name=\"{interfaceName}\" {dnsAddress}",
             CreateNoWindow = true,
             WorkingDirectory = Environment.GetFolderPath(Environment.SpecialFolder.System),
-            WindowStyle = global::System.Diagnostics.ProcessWindowStyle.Hidden
+            WindowStyle = ProcessWindowStyle.Hidden
           };
           process.StartInfo = startInfo;
           process.Start();
@@ -167,7 +169,7 @@ namespace VpnCommonFramework.Network.Dns
 
     public static DnsConfigurationType GetDnsConfigurationType(this NetworkInterface NetworkInterfaceInstance)
     {
-      global::Microsoft.Win32.RegistryKey? key = global::Microsoft.Win32.Registry.LocalMachine.OpenSubKey($@"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters\Interfaces\{NetworkInterfaceInstance.Id}", false);
+      RegistryKey? key = Registry.LocalMachine.OpenSubKey($@"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters\Interfaces\{NetworkInterfaceInstance.Id}", false);
       if (key != null)
       {
         if (!string.IsNullOrEmpty(key.GetValue("NameServer")?.ToString()))
